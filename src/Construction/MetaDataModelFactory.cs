@@ -61,7 +61,7 @@ namespace EPiServer.Integration.Construction
                     case MetaDataType.Boolean:
                     case MetaDataType.Date:
                     case MetaDataType.Email:
-                    case MetaDataType.URL:
+                    case MetaDataType.Url:
                     case MetaDataType.ShortString:
                     case MetaDataType.LongString:
                     case MetaDataType.LongHtmlString:

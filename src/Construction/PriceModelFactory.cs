@@ -5,6 +5,7 @@ using Mediachase.Commerce.Catalog.Objects;
 using Mediachase.Commerce.Pricing;
 using System.Collections.Generic;
 using System.Linq;
+using Entry = Mediachase.Commerce.Catalog.Objects.Entry;
 
 namespace EPiServer.Integration.Construction
 {

@@ -3,6 +3,8 @@ using Mediachase.Commerce.Catalog.Objects;
 using Mediachase.Commerce.Inventory;
 using System.Collections.Generic;
 using System.Linq;
+using Entry = Mediachase.Commerce.Catalog.Objects.Entry;
+using WarehouseInventory = EPiServer.Integration.Models.Catalog.WarehouseInventory;
 
 namespace EPiServer.Integration.Construction
 {

@@ -2,6 +2,7 @@ using EPiServer.Integration.Models.Catalog;
 using Mediachase.Commerce.Inventory;
 using System.Collections.Generic;
 using System.Linq;
+using Warehouse = EPiServer.Integration.Models.Catalog.Warehouse;
 
 namespace EPiServer.Integration.Construction
 {

@@ -10,6 +10,8 @@ using EPiServer.Integration.Util;
 using Mediachase.Commerce.Inventory;
 using System.Collections.Generic;
 using System.Linq;
+using Warehouse = EPiServer.Integration.Models.Catalog.Warehouse;
+using WarehouseInventory = EPiServer.Integration.Models.Catalog.WarehouseInventory;
 
 namespace EPiServer.Integration.Controllers
 {

@@ -11,6 +11,8 @@ using EPiServer.Integration.Util;
 using Mediachase.Commerce.Catalog;
 using Mediachase.Commerce.Catalog.Managers;
 using Mediachase.Commerce.Inventory;
+using Warehouse = Mediachase.Commerce.Inventory.Warehouse;
+using WarehouseInventory = EPiServer.Integration.Models.Catalog.WarehouseInventory;
 
 namespace EPiServer.Integration.Controllers
 {

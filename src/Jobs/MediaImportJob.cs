@@ -15,7 +15,6 @@ using EPiServer.Web;
 using Mediachase.Commerce.BackgroundTasks;
 using Mediachase.Commerce.Catalog;
 
-using MessageType = EPiServer.Integration.MediaImportImplementation.Messages.MessageType;
 
 namespace EPiServer.Integration.Jobs
 {

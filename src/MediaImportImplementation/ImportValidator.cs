@@ -134,8 +134,8 @@ namespace EPiServer.Integration.MediaImportImplementation
                 HasErrors = true;
                 _messages.AddInvalidFileExtensionError(media.FileExtension, mediaContent.LineNumber, mediaContent.LinePosition, HaltOnError);
             }
-            // Only included blobs must resolve to a stream here.
-            if(media.Blob.Action == Actions.Include && !_streams.CanGetStream(media.Blob.PathOrUri))
+            // Only blobs read from the archive must resolve to a stream here.
+            if(media.Blob.Action == MediaBlobAction.FileInArchive && !_streams.CanGetStream(media.Blob.PathOrUri))
             {
                 HasErrors = true;
                 _messages.AddIncludedContentNotFoundError(media, mediaContent.LineNumber, mediaContent.LinePosition, HaltOnError);

@@ -4,6 +4,7 @@ using EPiServer.Commerce.Catalog.ContentTypes;
 using EPiServer.Core;
 using EPiServer.DataAccess;
 using EPiServer.Security;
+using EPiServer.Web;
 
 namespace EPiServer.Integration.MediaImportImplementation
 {
@@ -17,6 +18,49 @@ namespace EPiServer.Integration.MediaImportImplementation
         private readonly ContentReference _defaultfolder;
         private readonly ContentReference _typefolder;
         private readonly Dictionary<string, List<TMediaData>> _media;
+
+        public IntegratedMediaRepository(IContentRepository contentRepository, ContentReference defaultFolder, ContentReference typeFolder)
+        {
+            _contentRepository = contentRepository;
+            _defaultfolder = defaultFolder;
+            _typefolder = typeFolder;
+            _media = new Dictionary<string, List<TMediaData>>();
+        }
+
+        /// <summary>
+        /// Integrated media already imported under the id are found below the global assets root
+        /// and returned as writeable clones; otherwise, and for types that are not integrated, one
+        /// new item is created in the resolved folder.
+        /// </summary>
+        public IList<TMediaData> GetWriteable(string integrationId, ContentReference folder)
+        {
+            List<TMediaData> writeable = new List<TMediaData>();
+            if (typeof(IIntegratedContent).IsAssignableFrom(typeof(TMediaData)))
+            {
+                foreach (ContentReference link in _contentRepository.GetDescendents(SiteDefinition.Current.GlobalAssetsRoot))
+                {
+                    TMediaData existing;
+                    if (_contentRepository.TryGet(link, out existing) && ((IIntegratedContent)existing).IntegrationId == integrationId)
+                    {
+                        writeable.Add((TMediaData)existing.CreateWritableClone());
+                    }
+                }
+            }
+
+            if (writeable.Count == 0)
+            {
+                TMediaData created = _contentRepository.GetDefault<TMediaData>(GetContentFolder(folder));
+                IIntegratedContent integrated = created as IIntegratedContent;
+                if (integrated != null)
+                {
+                    integrated.IntegrationId = integrationId;
+                }
+                writeable.Add(created);
+            }
+
+            _media[integrationId] = writeable;
+            return writeable;
+        }
 
         public IList<Guid> Save(string integrationId, ContentReference mediaItemFolder)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using EPiServer.Integration.Schemas.MediaImport;
 using EPiServer.Integration.StreamingXmlVisitor;
 using FileInfo = System.IO.FileInfo;
 using MetaField = Mediachase.MetaDataPlus.Configurator.MetaField;

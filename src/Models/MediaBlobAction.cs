@@ -1,7 +1,6 @@
 using EPiServer.Core;
 using EPiServer.Core.Transfer;
 using EPiServer.Framework.Localization;
-using EPiServer.Integration.Schemas.MediaImport;
 using EPiServer.Integration.StreamingXmlVisitor;
 using ItemChoiceType = EPiServer.Integration.Schemas.Generated_v1.ItemChoiceType;
 

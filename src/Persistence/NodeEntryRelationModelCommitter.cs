@@ -3,6 +3,7 @@ using Mediachase.Commerce.Catalog;
 using Mediachase.Commerce.Catalog.Managers;
 using Mediachase.Commerce.Catalog.Objects;
 using EPiServer.Integration.Models.Catalog;
+using Entry = Mediachase.Commerce.Catalog.Objects.Entry;
 
 namespace EPiServer.Integration.Persistence
 {

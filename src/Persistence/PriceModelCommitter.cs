@@ -4,8 +4,9 @@ using Mediachase.Commerce;
 using Mediachase.Commerce.Catalog;
 using Mediachase.Commerce.Catalog.Objects;
 using Mediachase.Commerce.Pricing;
-using Mediachase.Commerce.Pricing.CustomerPricing;
+using static Mediachase.Commerce.Pricing.CustomerPricing;
 using EPiServer.Integration.Models.Catalog;
+using Entry = Mediachase.Commerce.Catalog.Objects.Entry;
 
 
 namespace EPiServer.Integration.Persistence

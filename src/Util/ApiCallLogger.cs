@@ -47,14 +47,14 @@ namespace EPiServer.Integration.Util
             _log.Info(FormatStandardMessage("DELETE", calledMemberName, request));
         }
 
-        public void LogDelete(string calledMemberName, HttpRequestMessage request, string[] parameters)
+        public void LogDelete(string calledMemberName, HttpRequestMessage request, params string[] parameters)
         {
             var parsedParameters = string.Join(", ", parameters);
 
             _log.Info(FormatParameterizedMessage("DELETE", calledMemberName, request, parsedParameters));
         }
 
-        public void LogGet(string calledMemberName, HttpRequestMessage request, string[] parameters)
+        public void LogGet(string calledMemberName, HttpRequestMessage request, params string[] parameters)
         {
             var parsedParameters = string.Join(", ", parameters);
 
@@ -71,7 +71,7 @@ namespace EPiServer.Integration.Util
             _log.Info(FormatStandardMessage("POST", calledMemberName, request));
         }
 
-        public void LogPost(string calledMemberName, HttpRequestMessage request, string[] parameters)
+        public void LogPost(string calledMemberName, HttpRequestMessage request, params string[] parameters)
         {
             var parsedParameters = string.Join(", ", parameters);
 
@@ -83,7 +83,7 @@ namespace EPiServer.Integration.Util
             _log.Info(FormatStandardMessage("PUT", calledMemberName, request));
         }
 
-        public void LogPut(string calledMemberName, HttpRequestMessage request, string[] parameters)
+        public void LogPut(string calledMemberName, HttpRequestMessage request, params string[] parameters)
         {
             var parsedParameters = string.Join(", ", parameters);
 
