@@ -14,8 +14,9 @@ namespace EPiServer.Integration.Tests
     /// </summary>
     public class SiteFixture : IDisposable
     {
-        public const string Https = "https://127.0.0.1:8443/episerverapi/";
-        public const string Http = "http://127.0.0.1:8080/episerverapi/";
+        // start.sh reads the same port settings.
+        public static readonly string Https = "https://127.0.0.1:" + (Environment.GetEnvironmentVariable("HTTPS_PORT") ?? "8443") + "/episerverapi/";
+        public static readonly string Http = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("HTTP_PORT") ?? "8080") + "/episerverapi/";
         public const string User = "admin";
         public const string Password = "Integration1!";
         public static readonly string Root = FindRoot();

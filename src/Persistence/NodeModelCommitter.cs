@@ -84,11 +84,11 @@ namespace EPiServer.Integration.Persistence
             if (metaClass == null)
                 throw new Exception(string.Format("MetaClass {0} could not be found", catalogNode.MetaClass));
 
-            // A parent code that matches no node throws, so every node sent must name an existing
-            // parent.
-            var parentNode = _catalogSystem.GetCatalogNode(catalogNode.ParentNodeCode, new CatalogNodeResponseGroup(CatalogNodeResponseGroup.ResponseGroup.CatalogNode));
+            // An empty parent code means a top-level node; a parent code that matches no node
+            // throws.
+            var parentNode = string.IsNullOrEmpty(catalogNode.ParentNodeCode) ? null : _catalogSystem.GetCatalogNode(catalogNode.ParentNodeCode, new CatalogNodeResponseGroup(CatalogNodeResponseGroup.ResponseGroup.CatalogNode));
 
-            if (parentNode == null)
+            if (parentNode == null && !string.IsNullOrEmpty(catalogNode.ParentNodeCode))
                 throw new Exception(string.Format("Parent node {0} could not be found", catalogNode.ParentNodeCode));
 
             nodeRow.ApplicationId = catalogNode.ApplicationId.HasValue ? catalogNode.ApplicationId.Value : AppContext.Current.ApplicationId;
@@ -98,7 +98,7 @@ namespace EPiServer.Integration.Persistence
             nodeRow.IsActive = catalogNode.IsActive;
             nodeRow.MetaClassId = metaClass.Id;
             nodeRow.Name = catalogNode.Name;
-            nodeRow.ParentNodeId = parentNode.CatalogNodeId;
+            nodeRow.ParentNodeId = parentNode == null ? 0 : parentNode.CatalogNodeId;
             nodeRow.StartDate = catalogNode.StartDate;
             nodeRow.SortOrder = catalogNode.SortOrder;
 
