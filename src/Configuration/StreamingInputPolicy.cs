@@ -17,9 +17,10 @@ namespace EPiServer.Integration.Configuration
 
         public bool UseBufferedInputStream (object hostContext)
         {
-            // Request bodies are never buffered, so large uploads are read as a stream instead of
-            // being held in memory.
-            return false;
+            // Request bodies are read as a stream, so large uploads are not held in memory, unless
+            // the host reports that reading has begun (Mono's System.Web always reports the Classic
+            // mode), in which Web API reads a body only when the input is buffered.
+            return ((System.Web.HttpContextBase)hostContext).Request.ReadEntityBodyMode != System.Web.ReadEntityBodyMode.None;
         }
 
         public bool UseBufferedOutputStream (HttpResponseMessage response)
