@@ -222,16 +222,19 @@ namespace Mediachase.Commerce.Inventory
         }
     }
 
-    // One store per application domain, keyed by (catalog key, warehouse code).
+    // One store per application domain, keyed by (entry code, warehouse code). The host runs one application, so the
+    // application id in a key is not compared: callers build keys with the entry's or the warehouse's application id.
     public class InMemoryWarehouseInventoryService : IWarehouseInventoryService
     {
         private static readonly List<WarehouseInventory> _items = new List<WarehouseInventory>();
+
+        private static bool SameEntry(CatalogKey a, CatalogKey b) => string.Equals(a?.CatalogEntryCode, b?.CatalogEntryCode, StringComparison.Ordinal);
 
         public IWarehouseInventory Get(CatalogKey catalogKey, IWarehouse warehouse)
         {
             lock (_items)
             {
-                var found = _items.FirstOrDefault(i => Equals(i.CatalogKey, catalogKey) && i.WarehouseCode == warehouse.Code);
+                var found = _items.FirstOrDefault(i => SameEntry(i.CatalogKey, catalogKey) && i.WarehouseCode == warehouse.Code);
                 return found == null ? null : new WarehouseInventory(found);
             }
         }
@@ -242,7 +245,7 @@ namespace Mediachase.Commerce.Inventory
             {
                 foreach (var inventory in inventories)
                 {
-                    _items.RemoveAll(i => Equals(i.CatalogKey, inventory.CatalogKey) && i.WarehouseCode == inventory.WarehouseCode);
+                    _items.RemoveAll(i => SameEntry(i.CatalogKey, inventory.CatalogKey) && i.WarehouseCode == inventory.WarehouseCode);
                     _items.Add(new WarehouseInventory(inventory));
                 }
             }
@@ -250,7 +253,6 @@ namespace Mediachase.Commerce.Inventory
 
         public void Delete(IEnumerable<CatalogKey> catalogKeys, IEnumerable<IWarehouse> warehouses)
         {
-            // Matched by entry code and warehouse code: callers may build the key with another application id.
             var entryCodes = catalogKeys.Select(k => k.CatalogEntryCode).ToList();
             var codes = warehouses.Select(w => w.Code).ToList();
             lock (_items)
