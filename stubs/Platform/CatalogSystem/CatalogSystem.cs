@@ -57,23 +57,11 @@ namespace Mediachase.Commerce.Catalog
         private static readonly object Sync = new object();
         private static Store _store;
 
-        // Seed file read when the store is first used; defaults to App_Data/SeedData.xml of the application.
-        public static string SeedFile { get; set; }
-
-        // Drops all data; the seed is read again on the next use.
-        public static void Reset()
-        {
-            lock (Sync)
-            {
-                _store = null;
-            }
-        }
-
         internal static T Use<T>(Func<Store, T> action)
         {
             lock (Sync)
             {
-                return action(_store ?? (_store = new Store(SeedFile ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "SeedData.xml"))));
+                return action(_store ?? (_store = new Store(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "SeedData.xml"))));
             }
         }
 
