@@ -1,10 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Threading;
 using EPiServer.Integration.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -30,21 +29,21 @@ namespace EPiServer.Integration.Tests
         [Fact]
         public void CatalogExportDeleteImport_GivesTheCatalogBack()
         {
-            CreateCatalog();
-            Post($"nodes", $"{{\"Code\":\"s{_id}\",\"Name\":\"sub\",\"Catalog\":\"c{_id}\",\"MetaClass\":\"CategoryNode\",\"ParentNodeCode\":\"n{_id}\",{Dates}}}");
-            Post($"entries", $"{{\"Code\":\"f{_id}\",\"Name\":\"f\",\"Catalog\":\"c{_id}\",\"MetaClass\":\"ProductEntry\",\"EntryType\":\"Product\",{Dates},"
+            _site.CreateCatalog(_id);
+            _site.Post($"nodes", $"{{\"Code\":\"s{_id}\",\"Name\":\"sub\",\"Catalog\":\"c{_id}\",\"MetaClass\":\"CategoryNode\",\"ParentNodeCode\":\"n{_id}\",{Dates}}}");
+            _site.Post($"entries", $"{{\"Code\":\"f{_id}\",\"Name\":\"f\",\"Catalog\":\"c{_id}\",\"MetaClass\":\"ProductEntry\",\"EntryType\":\"Product\",{Dates},"
                 + "\"MetaFields\":[{\"Name\":\"DisplayName\",\"Type\":\"ShortString\",\"Data\":[{\"Language\":\"en\",\"Value\":\"Runner\"},{\"Language\":\"sv\",\"Value\":\"Löpare\"}]},"
                 + $"{{\"Name\":\"Tags\",\"Type\":\"DictionaryMultiValue\",\"Data\":[{{\"Language\":\"en\",\"Value\":\"New\"}},{{\"Language\":\"en\",\"Value\":\"Eco\"}}]}}],\"SeoInfo\":[{{\"LanguageCode\":\"en\",\"Uri\":\"f{_id}.aspx\",\"Title\":\"F\"}}]}}");
-            Post($"entries/f{_id}/nodeentryrelations", $"{{\"NodeCode\":\"s{_id}\",\"EntryCode\":\"f{_id}\",\"SortOrder\":2}}");
-            Post($"entries/f{_id}/entryrelations", $"{{\"ParentEntryCode\":\"f{_id}\",\"ChildEntryCode\":\"e{_id}\",\"RelationType\":\"ProductVariation\",\"Quantity\":2,\"GroupName\":\"g\",\"SortOrder\":1}}");
-            Post($"entries/f{_id}/associations", $"{{\"Name\":\"Cross\",\"Description\":\"d\",\"SortOrder\":1,\"CatalogEntryCode\":\"f{_id}\",\"EntryAssociations\":[{{\"CatalogEntryCode\":\"e{_id}\",\"Type\":\"OPTIONAL\",\"SortOrder\":1}}]}}");
-            Post($"entries/f{_id}/assets", $"{{\"AssetKey\":\"k{_id}\",\"AssetType\":\"episerver.core.imagefile\",\"GroupName\":\"main\",\"SortOrder\":1,\"CatalogEntryCode\":\"f{_id}\"}}");
+            _site.Post($"entries/f{_id}/nodeentryrelations", $"{{\"NodeCode\":\"s{_id}\",\"EntryCode\":\"f{_id}\",\"SortOrder\":2}}");
+            _site.Post($"entries/f{_id}/entryrelations", $"{{\"ParentEntryCode\":\"f{_id}\",\"ChildEntryCode\":\"e{_id}\",\"RelationType\":\"ProductVariation\",\"Quantity\":2,\"GroupName\":\"g\",\"SortOrder\":1}}");
+            _site.Post($"entries/f{_id}/associations", $"{{\"Name\":\"Cross\",\"Description\":\"d\",\"SortOrder\":1,\"CatalogEntryCode\":\"f{_id}\",\"EntryAssociations\":[{{\"CatalogEntryCode\":\"e{_id}\",\"Type\":\"OPTIONAL\",\"SortOrder\":1}}]}}");
+            _site.Post($"entries/f{_id}/assets", $"{{\"AssetKey\":\"k{_id}\",\"AssetType\":\"episerver.core.imagefile\",\"GroupName\":\"main\",\"SortOrder\":1,\"CatalogEntryCode\":\"f{_id}\"}}");
             var before = Snapshot();
             var zip = _site.Send(HttpMethod.Get, $"{SiteFixture.Https}commerce/export/catalog/c{_id}", _site.Token).Content.ReadAsByteArrayAsync().Result;
             Assert.Equal(HttpStatusCode.OK, _site.Send(HttpMethod.Delete, $"{SiteFixture.Https}commerce/catalogs/c{_id}", _site.Token).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Get($"entries/f{_id}").StatusCode);
 
-            var log = Run("import/catalog", zip, "c.zip");
+            var log = _site.RunTask("import/catalog", zip, "c.zip");
 
             Assert.Equal(BackgroundTaskMessageTypeInfo, (int)log.Last()["MessageType"]);
             Assert.Equal(before, Snapshot());
@@ -57,11 +56,11 @@ namespace EPiServer.Integration.Tests
         [Fact]
         public void AssetLinks_BecomeTheItemAssets()
         {
-            CreateCatalog();
+            _site.CreateCatalog(_id);
             var xml = $"<AssetLinks><Entry Code=\"e{_id}\"><Asset Key=\"a{_id}\" Type=\"episerver.core.imagefile\" GroupName=\"gallery\" SortOrder=\"2\"/><Asset Key=\"b{_id}\" SortOrder=\"1\"/></Entry>"
                 + $"<Node Code=\"n{_id}\"><Asset Key=\"c{_id}\" Type=\"episerver.core.documentfile\" GroupName=\"docs\"/></Node></AssetLinks>";
 
-            Assert.Equal(BackgroundTaskMessageTypeInfo, (int)Run("import/links", System.Text.Encoding.UTF8.GetBytes(xml), "links.xml").Last()["MessageType"]);
+            Assert.Equal(BackgroundTaskMessageTypeInfo, (int)_site.RunTask("import/links", System.Text.Encoding.UTF8.GetBytes(xml), "links.xml").Last()["MessageType"]);
 
             var entry = JArray.Parse(Get($"entries/e{_id}/assets").Content.ReadAsStringAsync().Result);
             Assert.Equal(new[] { $"b{_id}:episerver.core.imagefile:default:1", $"a{_id}:episerver.core.imagefile:gallery:2" },
@@ -76,7 +75,7 @@ namespace EPiServer.Integration.Tests
             var package = $"<Content><Item Type=\"EPiServer.Core.ContentFolder, Platform.Stubs\" ContentGuid=\"{folder}\" Name=\"d{_id}\"/>"
                 + $"<Item Type=\"EPiServer.Core.ImageFile, Platform.Stubs\" ContentGuid=\"{Guid.NewGuid()}\" ParentGuid=\"{folder}\" Name=\"i{_id}\">"
                 + "<Property Name=\"Copyright\">ACME</Property><Blob Extension=\".png\">aGVsbG8=</Blob></Item></Content>";
-            Assert.Equal(BackgroundTaskMessageTypeInfo, (int)Run("import/cms", System.Text.Encoding.UTF8.GetBytes(package), "p.xml").Last()["MessageType"]);
+            Assert.Equal(BackgroundTaskMessageTypeInfo, (int)_site.RunTask("import/cms", System.Text.Encoding.UTF8.GetBytes(package), "p.xml").Last()["MessageType"]);
 
             var response = Get("export/site");
             var export = response.Content.ReadAsByteArrayAsync().Result;
@@ -86,7 +85,7 @@ namespace EPiServer.Integration.Tests
             Assert.Equal(folder.ToString(), (string)image.Attribute("ParentGuid"));
             Assert.Equal("ACME", image.Elements("Property").Single(p => (string)p.Attribute("Name") == "Copyright").Value);
             Assert.Equal("aGVsbG8=", image.Element("Blob").Value);
-            Assert.Equal(BackgroundTaskMessageTypeInfo, (int)Run("import/cms", export, "site.episerverdata").Last()["MessageType"]);
+            Assert.Equal(BackgroundTaskMessageTypeInfo, (int)_site.RunTask("import/cms", export, "site.episerverdata").Last()["MessageType"]);
         }
 
         [Fact]
@@ -105,15 +104,13 @@ namespace EPiServer.Integration.Tests
         [InlineData("import/cms", "not a content package")]
         public void Uploads_NotMultipartIs415_WrongFileFailsTheTaskAndLoadsNothing(string route, string expected)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, SiteFixture.Https + "commerce/" + route) { Content = new StringContent("<x/>", System.Text.Encoding.UTF8, "text/xml") };
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _site.Token);
-            var response = _site.Client.SendAsync(request).Result;
+            var response = _site.Send(HttpMethod.Post, SiteFixture.Https + "commerce/" + route, _site.Token, content: new StringContent("<x/>", System.Text.Encoding.UTF8, "text/xml"));
             Assert.Equal(HttpStatusCode.UnsupportedMediaType, response.StatusCode);
             Assert.Contains("Wrong Media Type", response.Content.ReadAsStringAsync().Result);
 
             // A zip whose Catalog.xml is no catalog, or an XML document of another kind.
-            var wrong = route == "import/catalog" ? Zip($"<Other Name=\"c{_id}\"/>") : System.Text.Encoding.UTF8.GetBytes($"<Other Code=\"c{_id}\"/>");
-            var last = Run(route, wrong, "f").Last();
+            var wrong = route == "import/catalog" ? SiteFixture.Zip(new Dictionary<string, string> { { "Catalog.xml", $"<Other Name=\"c{_id}\"/>" } }) : System.Text.Encoding.UTF8.GetBytes($"<Other Code=\"c{_id}\"/>");
+            var last = _site.RunTask(route, wrong, "f").Last();
 
             Assert.Equal(2, (int)last["MessageType"]);
             Assert.Contains(expected, (string)last["Message"]);
@@ -133,13 +130,6 @@ namespace EPiServer.Integration.Tests
 
         private const int BackgroundTaskMessageTypeInfo = 0;
 
-        private void CreateCatalog()
-        {
-            Post("catalogs", $"{{\"Name\":\"c{_id}\",{Dates},\"DefaultCurrency\":\"USD\",\"DefaultLanguage\":\"en\",\"WeightBase\":\"kgs\",\"Languages\":[{{\"LanguageCode\":\"en\",\"Catalog\":\"c{_id}\"}},{{\"LanguageCode\":\"sv\",\"Catalog\":\"c{_id}\"}}]}}");
-            Post("nodes", $"{{\"Code\":\"n{_id}\",\"Name\":\"n\",\"Catalog\":\"c{_id}\",\"MetaClass\":\"CategoryNode\",\"ParentNodeCode\":\"\",{Dates}}}");
-            Post("entries", $"{{\"Code\":\"e{_id}\",\"Name\":\"e\",\"Catalog\":\"c{_id}\",\"MetaClass\":\"ProductEntry\",\"EntryType\":\"Product\",{Dates}}}");
-        }
-
         private string Snapshot()
         {
             return string.Join("\n", new[] { $"catalogs/c{_id}", $"nodes/n{_id}", $"nodes/s{_id}", $"entries/e{_id}", $"entries/f{_id}", $"sv/entries/f{_id}",
@@ -147,46 +137,9 @@ namespace EPiServer.Integration.Tests
                 .Select(r => r + " " + Get(r).Content.ReadAsStringAsync().Result));
         }
 
-        private void Post(string resource, string json)
-        {
-            var response = _site.Send(HttpMethod.Post, SiteFixture.Https + "commerce/" + resource, _site.Token, json);
-            Assert.True(response.IsSuccessStatusCode, resource + ": " + response.Content.ReadAsStringAsync().Result);
-        }
-
         private HttpResponseMessage Get(string resource)
         {
             return _site.Send(HttpMethod.Get, SiteFixture.Https + "commerce/" + resource, _site.Token);
-        }
-
-        private static byte[] Zip(string catalogXml)
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "Catalog.xml"), catalogXml);
-            ZipFile.CreateFromDirectory(dir, dir + ".zip");
-            var bytes = File.ReadAllBytes(dir + ".zip");
-            Directory.Delete(dir, true);
-            File.Delete(dir + ".zip");
-            return bytes;
-        }
-
-        // Uploads the file, waits until the task has ended and returns its log.
-        private JArray Run(string route, byte[] file, string fileName)
-        {
-            var content = new MultipartFormDataContent { { new ByteArrayContent(file), "file", fileName } };
-            var request = new HttpRequestMessage(HttpMethod.Post, SiteFixture.Https + "commerce/" + route) { Content = content };
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _site.Token);
-            var task = JToken.Parse(_site.Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result).ToString();
-            for (var i = 0; i < 100; i++)
-            {
-                var status = JObject.Parse(Get($"task/{task}/status").Content.ReadAsStringAsync().Result);
-                if ((string)status["StageName"] == "Completed" || (string)status["StageName"] == "Failed")
-                {
-                    return JArray.Parse(Get($"task/{task}/log").Content.ReadAsStringAsync().Result);
-                }
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("Task " + task + " did not end.");
         }
     }
 }

@@ -1,9 +1,6 @@
 using System;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -25,7 +22,7 @@ namespace EPiServer.Integration.Tests
         [Fact]
         public void FirstImport_CreatesMediaInFoldersAndLinksThemToEntryAndNode()
         {
-            CreateCatalog();
+            _site.CreateCatalog(_id);
             var properties = "<Properties><Value><Name>Copyright</Name><String>ACME</String></Value><Value><Name>Width</Name><Int>640</Int></Value>"
                 + "<Value><Name>Size</Name><Long>5000000000</Long></Value><Value><Name>IsPublic</Name><Bool>true</Bool></Value>"
                 + "<Value><Name>SourceId</Name><Guid>0f8fad5b-d9cb-469f-a165-70867728950e</Guid></Value></Properties>";
@@ -50,7 +47,7 @@ namespace EPiServer.Integration.Tests
         [Fact]
         public void SecondImport_UpdatesTheSameContentAndKeepsOneLinkPerMedia()
         {
-            CreateCatalog();
+            _site.CreateCatalog(_id);
             var links = Links("Entries", "e") + Links("Nodes", "n");
             Assert.True(Import(Document(ImageType("Copyright:String"), Media("a", "<FileInArchive>a.png</FileInArchive>", links)), "a.png").Item1);
             var key = (string)Assert.Single(Assets("entries", "e"))["AssetKey"];
@@ -82,7 +79,7 @@ namespace EPiServer.Integration.Tests
         [InlineData("duplicate type", "specified multiple times")]
         public void InvalidDocument_EndsWithErrorsAndImportsNothing(string fault, string expected)
         {
-            CreateCatalog();
+            _site.CreateCatalog(_id);
             var good = Media("ok", "<FileInArchive>a.png</FileInArchive>", Links("Entries", "e"));
             var type = ImageType("Width:Int");
             var media = good + Media("bad", "<FileInArchive>a.png</FileInArchive>");
@@ -109,7 +106,7 @@ namespace EPiServer.Integration.Tests
         [Fact]
         public void BlobActions_ShareKeepClearOrPointAtBlobs()
         {
-            CreateCatalog();
+            _site.CreateCatalog(_id);
             Assert.True(Import(Document(ImageType(), Media("a", "<FileInArchive>a.png</FileInArchive>", Links("Entries", "e"))), "a.png").Item1);
             var link = "~/link/" + Guid.Parse((string)Assert.Single(Assets("entries", "e"))["AssetKey"]).ToString("N") + ".aspx";
             var unknown = "~/link/" + Guid.NewGuid().ToString("N") + ".aspx";
@@ -122,20 +119,6 @@ namespace EPiServer.Integration.Tests
             Assert.Contains($"No media content found at \\\"{unknown}\\\"", result.Item2.ToString());
             // A blob id that is no URI passes validation and stops the import.
             Assert.False(Import(Document(ImageType(), Media("f", "<BlobUri>not a uri</BlobUri>"))).Item1);
-        }
-
-        private void CreateCatalog()
-        {
-            var dates = "\"StartDate\":\"2020-01-01T00:00:00\",\"EndDate\":\"2099-01-01T00:00:00\",\"IsActive\":true";
-            Post("catalogs", $"{{\"Name\":\"m{_id}\",{dates},\"DefaultCurrency\":\"USD\",\"DefaultLanguage\":\"en\",\"WeightBase\":\"kgs\",\"Languages\":[{{\"LanguageCode\":\"en\",\"Catalog\":\"m{_id}\"}}]}}");
-            Post("nodes", $"{{\"Code\":\"n{_id}\",\"Name\":\"n{_id}\",\"Catalog\":\"m{_id}\",\"MetaClass\":\"CategoryNode\",\"ParentNodeCode\":\"\",{dates}}}");
-            Post("entries", $"{{\"Code\":\"e{_id}\",\"Name\":\"e{_id}\",\"Catalog\":\"m{_id}\",\"MetaClass\":\"ProductEntry\",\"EntryType\":\"Product\",{dates}}}");
-        }
-
-        private void Post(string resource, string json)
-        {
-            var response = _site.Send(HttpMethod.Post, SiteFixture.Https + "commerce/" + resource, _site.Token, json);
-            Assert.True(response.IsSuccessStatusCode, resource + ": " + response.Content.ReadAsStringAsync().Result);
         }
 
         private JArray Assets(string resource, string prefix)
@@ -168,31 +151,10 @@ namespace EPiServer.Integration.Tests
         // Uploads MediaImport.xml and the named files as a zip; waits for the task: whether it completed, and its log.
         private Tuple<bool, JArray> Import(string xml, params string[] files)
         {
-            var dir = Path.Combine(Path.GetTempPath(), "media-" + Guid.NewGuid().ToString("N"));
-            foreach (var name in files.Concat(new[] { "MediaImport.xml" }))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, name)));
-                File.WriteAllText(Path.Combine(dir, name), name == "MediaImport.xml" ? xml : "data of " + name);
-            }
-            ZipFile.CreateFromDirectory(dir, dir + ".zip");
-            var zip = File.ReadAllBytes(dir + ".zip");
-            Directory.Delete(dir, true);
-            File.Delete(dir + ".zip");
-            var content = new MultipartFormDataContent { { new ByteArrayContent(zip), "file", "media.zip" } };
-            var request = new HttpRequestMessage(HttpMethod.Post, SiteFixture.Https + "commerce/import/assets") { Content = content };
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _site.Token);
-            var task = (string)JToken.Parse(_site.Client.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
-            for (var i = 0; i < 300; i++)
-            {
-                var status = JObject.Parse(_site.Send(HttpMethod.Get, $"{SiteFixture.Https}commerce/task/{task}/status", _site.Token).Content.ReadAsStringAsync().Result);
-                if ((string)status["StageName"] == "Completed" || (string)status["StageName"] == "Failed")
-                {
-                    var log = JArray.Parse(_site.Send(HttpMethod.Get, $"{SiteFixture.Https}commerce/task/{task}/log", _site.Token).Content.ReadAsStringAsync().Result);
-                    return Tuple.Create((string)status["StageName"] == "Completed", log);
-                }
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("Task " + task + " did not end.");
+            var entries = files.ToDictionary(name => name, name => "data of " + name);
+            entries["MediaImport.xml"] = xml;
+            var log = _site.RunTask("import/assets", SiteFixture.Zip(entries), "media.zip");
+            return Tuple.Create((string)log.Last()["StageName"] == "Completed", log);
         }
     }
 }

@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -40,18 +43,63 @@ namespace EPiServer.Integration.Tests
             return Tuple.Create(response.StatusCode, body.StartsWith("{") ? JObject.Parse(body) : new JObject());
         }
 
-        public HttpResponseMessage Send(HttpMethod method, string uri, string token, string json = null)
+        public HttpResponseMessage Send(HttpMethod method, string uri, string token, string json = null, HttpContent content = null)
         {
             var request = new HttpRequestMessage(method, uri);
             if (token != null)
             {
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             }
-            if (json != null)
-            {
-                request.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
-            }
+            request.Content = json == null ? content : new StringContent(json, System.Text.Encoding.UTF8, "application/json");
             return Client.SendAsync(request).Result;
+        }
+
+        public void Post(string resource, string json)
+        {
+            var response = Send(HttpMethod.Post, Https + "commerce/" + resource, Token, json);
+            Assert.True(response.IsSuccessStatusCode, resource + ": " + response.Content.ReadAsStringAsync().Result);
+        }
+
+        // A catalog c{id} in English and Swedish, with a top-level node n{id} and a product e{id}.
+        public void CreateCatalog(string id)
+        {
+            var dates = "\"StartDate\":\"2020-01-01T00:00:00\",\"EndDate\":\"2099-01-01T00:00:00\",\"IsActive\":true";
+            Post("catalogs", $"{{\"Name\":\"c{id}\",{dates},\"DefaultCurrency\":\"USD\",\"DefaultLanguage\":\"en\",\"WeightBase\":\"kgs\",\"Languages\":[{{\"LanguageCode\":\"en\",\"Catalog\":\"c{id}\"}},{{\"LanguageCode\":\"sv\",\"Catalog\":\"c{id}\"}}]}}");
+            Post("nodes", $"{{\"Code\":\"n{id}\",\"Name\":\"n{id}\",\"Catalog\":\"c{id}\",\"MetaClass\":\"CategoryNode\",\"ParentNodeCode\":\"\",{dates}}}");
+            Post("entries", $"{{\"Code\":\"e{id}\",\"Name\":\"e{id}\",\"Catalog\":\"c{id}\",\"MetaClass\":\"ProductEntry\",\"EntryType\":\"Product\",{dates}}}");
+        }
+
+        // A zip of the given files (path, text).
+        public static byte[] Zip(IDictionary<string, string> files)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            foreach (var file in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, file.Key)));
+                File.WriteAllText(Path.Combine(dir, file.Key), file.Value);
+            }
+            ZipFile.CreateFromDirectory(dir, dir + ".zip");
+            var bytes = File.ReadAllBytes(dir + ".zip");
+            Directory.Delete(dir, true);
+            File.Delete(dir + ".zip");
+            return bytes;
+        }
+
+        // Uploads the file, waits until the task has ended and returns its log.
+        public JArray RunTask(string route, byte[] file, string fileName)
+        {
+            var content = new MultipartFormDataContent { { new ByteArrayContent(file), "file", fileName } };
+            var task = (string)JToken.Parse(Send(HttpMethod.Post, Https + "commerce/" + route, Token, content: content).Content.ReadAsStringAsync().Result);
+            for (var i = 0; i < 300; i++)
+            {
+                var status = JObject.Parse(Send(HttpMethod.Get, $"{Https}commerce/task/{task}/status", Token).Content.ReadAsStringAsync().Result);
+                if ((string)status["StageName"] == "Completed" || (string)status["StageName"] == "Failed")
+                {
+                    return JArray.Parse(Send(HttpMethod.Get, $"{Https}commerce/task/{task}/log", Token).Content.ReadAsStringAsync().Result);
+                }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("Task " + task + " did not end.");
         }
 
         public void Dispose()

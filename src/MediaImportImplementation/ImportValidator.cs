@@ -134,7 +134,7 @@ namespace EPiServer.Integration.MediaImportImplementation
                 HasErrors = true;
                 _messages.AddInvalidFileExtensionError(media.FileExtension, mediaContent.LineNumber, mediaContent.LinePosition, HaltOnError);
             }
-            // Only blobs read from the archive must resolve to a stream here.
+            // Only included blobs must resolve to a stream here.
             if(media.Blob.Action == MediaBlobAction.FileInArchive && !_streams.CanGetStream(media.Blob.PathOrUri))
             {
                 HasErrors = true;
