@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -18,7 +19,7 @@ namespace EPiServer.Integration.StreamingXmlVisitor
     {
         private static readonly object _lock = new object();
         private static readonly object[] _noArgs = Enumerable.Empty<object>() as object[] ?? new object[0];
-        private static readonly Dictionary<DeserializerKey, IXmlVisitor> _visitors = new Dictionary<DeserializerKey, IXmlVisitor>();
+        private static readonly ConcurrentDictionary<DeserializerKey, IXmlVisitor> _visitors = new ConcurrentDictionary<DeserializerKey, IXmlVisitor>();
         private static string _namespace = null;
         private static AssemblyBuilder _assemblyBuilder = null;
         private static ModuleBuilder _moduleBuilder = null;
@@ -28,8 +29,9 @@ namespace EPiServer.Integration.StreamingXmlVisitor
         {
             DeserializerKey key = new DeserializerKey(generatedType, elementName);
             IXmlVisitor visitor;
-            // The first lookup runs without the lock; the lookup is repeated inside the lock so
-            // that two threads asking for the same key add only one visitor.
+            // The first lookup runs without the lock, which the concurrent dictionary allows; the
+            // lookup is repeated inside the lock so that two threads asking for the same key add
+            // only one visitor.
             if (!_visitors.TryGetValue(key, out visitor))
             {
                 lock (_lock)
@@ -51,7 +53,7 @@ namespace EPiServer.Integration.StreamingXmlVisitor
                             // XmlSerializer matches the root element by name, so a type whose
                             // XmlRoot names a different element gets a generated subclass carrying
                             // the requested name.
-                            if (NeedsGeneratedType(elementName, xmlRootAttribute))
+                            if (NeedsGeneratedType(elementName, xmlRootAttribute, generatedType))
                             {
                                 sourceType = CreateDeserializableFragmentType(elementName, generatedType);
                             }
@@ -61,7 +63,7 @@ namespace EPiServer.Integration.StreamingXmlVisitor
                             }
                             visitor = new DeserializeXmlObject(sourceType);
                         }
-                        _visitors.Add(key, visitor);
+                        _visitors[key] = visitor;
                     }
                 }
             }
@@ -69,15 +71,15 @@ namespace EPiServer.Integration.StreamingXmlVisitor
         }
 
         /// <summary>
-        /// A missing XmlRoot needs a generated type, and an XmlRoot with no element name never
-        /// does.
+        /// A missing XmlRoot needs a generated type, and an XmlRoot with no element name does when
+        /// the type name, which XmlSerializer then expects, differs from the element name.
         /// </summary>
-        private static bool NeedsGeneratedType(string elementName, XmlRootAttribute xmlRootAttribute)
+        private static bool NeedsGeneratedType(string elementName, XmlRootAttribute xmlRootAttribute, Type generatedType)
         {
             if (xmlRootAttribute == null)
                 return true;
             if (string.IsNullOrEmpty(xmlRootAttribute.ElementName))
-                return false;
+                return !string.Equals(generatedType.Name, elementName, StringComparison.Ordinal);
             return !string.Equals(xmlRootAttribute.ElementName, elementName, StringComparison.Ordinal);
         }
 

@@ -77,9 +77,8 @@ namespace EPiServer.Integration.StreamingXmlVisitor
             object result;
             using (var subreader = reader.ReadSubtree())
             {
-                // The visitor here receives the outer reader rather than the subreader, and no
-                // initial Read is made on the subreader.
-                result = await _visitor.VisitAsync(reader, iterator.GetXmlVisitorContext());
+                await subreader.ReadAsync();
+                result = await _visitor.VisitAsync(subreader, iterator.GetXmlVisitorContext());
             }
 
             reader.Read();

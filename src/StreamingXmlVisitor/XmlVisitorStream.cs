@@ -134,6 +134,7 @@ namespace EPiServer.Integration.StreamingXmlVisitor
                 // other node type throws NotSupportedException.
                 var settings = new XmlReaderSettings
                 {
+                        Async = true,
                         Schemas = schema,
                         ConformanceLevel = ConformanceLevel.Document,
                         CloseInput = closeInput,
@@ -207,9 +208,15 @@ namespace EPiServer.Integration.StreamingXmlVisitor
                             case SkeletonNodeType.Enter:
                                 // Attributes must be captured before Read moves off the start
                                 // element, because afterwards the reader is on the first child.
+                                // An empty element has no end element, so it is left at once.
+                                bool isEmptyElement = this._reader.IsEmptyElement;
                                 Dictionary<string, string> attributes = this.ReadAttributes();
                                 this._reader.Read();
                                 this._iterator.EnterElement(attributes);
+                                if (isEmptyElement)
+                                {
+                                    this._iterator.ExitElement();
+                                }
                                 break;
                             case SkeletonNodeType.Visit:
                                 // The visitor has to consume the whole element; the wrapper is
@@ -272,9 +279,14 @@ namespace EPiServer.Integration.StreamingXmlVisitor
                                 }
                                 break;
                             case SkeletonNodeType.Enter:
+                                bool isEmptyElement = this._reader.IsEmptyElement;
                                 Dictionary<string, string> attributes = this.ReadAttributes();
                                 await this._reader.ReadAsync();
                                 this._iterator.EnterElement(attributes);                                
+                                if (isEmptyElement)
+                                {
+                                    this._iterator.ExitElement();
+                                }
                                 break;
                             case SkeletonNodeType.Visit:
                                 object result = await node.VisitElementAsync(this._reader, this._iterator);

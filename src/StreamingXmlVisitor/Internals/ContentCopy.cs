@@ -55,9 +55,9 @@ namespace EPiServer.Integration.StreamingXmlVisitor.Internals
 
         public string GetAncestorAttribute(int generations, string attributeName)
         {
-            // Attribute lookup starts from the last saved level, which is the visited node's
-            // innermost ancestor.
-            return XmlSkeletonIterator.GetAncestorAttribute(_attributes, _attributes.Length - 1, generations, attributeName);
+            // The last saved level is the visited node's own slot, so attribute lookup starts from
+            // the one before, its innermost ancestor.
+            return XmlSkeletonIterator.GetAncestorAttribute(_attributes, _attributes.Length - 2, generations, attributeName);
         }
 
         public IXmlContent Persist()

@@ -45,7 +45,8 @@ namespace EPiServer.Integration.StreamingXmlVisitor.Internals
 
         public string GetAncestorAttribute(int generations, string attributeName)
         {
-            return XmlSkeletonIterator.GetAncestorAttribute(_attributes, _attributes.Length - 1, generations, attributeName);
+            // The attributes end with the visited node's own slot; its parent is the one before.
+            return XmlSkeletonIterator.GetAncestorAttribute(_attributes, _attributes.Length - 2, generations, attributeName);
         }
 
         public IXmlVisitorContext Persist()

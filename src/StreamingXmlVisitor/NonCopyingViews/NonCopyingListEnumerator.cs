@@ -84,10 +84,9 @@ namespace EPiServer.Integration.StreamingXmlVisitor.NonCopyingViews
                     hasItem = false;
                     break;
                 case _initial:
-                    // Moves to 0 even when the count is zero; the next MoveNext then completes,
-                    // but Current may read index 0 of an empty source first.
-                    _location = 0;
-                    hasItem = true;
+                    // Moves to 0, or completes at once when the count is zero.
+                    hasItem = _count > 0;
+                    _location = hasItem ? 0 : _complete;
                     break;
                 default:
                     if (location + 1 >= _count)
