@@ -100,10 +100,12 @@ namespace EPiServer.Integration.Tests
         public void Entries_VariationCreateReadUpdateDelete()
         {
             var code = "V" + _id;
+            // An SEO row of the entry's own application is found again when the entry is saved back.
             _site.Call(Created, "POST", "entries", new { Code = code, Name = "Var", Catalog = _cat, MetaClass = "VariantEntry", EntryType = "Variation", InventoryStatus = "Enabled",
-                Variation = new { MinQuantity = 1, MaxQuantity = 10, Weight = 2, TaxCategory = "reduced rate" }, MetaFields = new[] { CatalogApi.Data("PackSize", "en=6") } });
+                ApplicationId = Guid.NewGuid(), SeoInfo = new[] { new { LanguageCode = "en", Uri = code } },
+                Variation = new { MinQuantity = 1, MaxQuantity = 10, Weight = 2.5, TaxCategory = "reduced rate" }, MetaFields = new[] { CatalogApi.Data("PackSize", "en=6") } });
             var entry = _site.Get("entries/" + code);
-            Assert.Equal("{\"MinQuantity\":1.0,\"MaxQuantity\":10.0,\"Weight\":2,\"TaxCategory\":\"Reduced Rate\"}", entry["Variation"].ToString(Formatting.None));
+            Assert.Equal("{\"MinQuantity\":1.0,\"MaxQuantity\":10.0,\"Weight\":2.5,\"TaxCategory\":\"Reduced Rate\"}", entry["Variation"].ToString(Formatting.None));
             Assert.Equal("Enabled en=6,sv=6", entry["InventoryStatus"] + " " + entry.Values("PackSize"));
             _site.Call(NoContent, "PUT", "entries/" + code, entry);
             Assert.Equal(entry.ToString(), _site.Get("entries/" + code).ToString());

@@ -10,6 +10,7 @@ using Mediachase.MetaDataPlus;
 using Mediachase.MetaDataPlus.Configurator;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 
@@ -76,7 +77,7 @@ namespace EPiServer.Integration.Construction
                     MinQuantity = entry.ItemAttributes.MinQuantity,
                     MaxQuantity = entry.ItemAttributes.MaxQuantity,
                     TaxCategory = taxCategoryRow == null ? "" : taxCategoryRow.Name,
-                    Weight = string.IsNullOrEmpty(entry.ItemAttributes.Weight.Value) ? 0 : Convert.ToInt32(entry.ItemAttributes.Weight.Value)
+                    Weight = string.IsNullOrEmpty(entry.ItemAttributes.Weight.Value) ? 0 : Convert.ToDecimal(entry.ItemAttributes.Weight.Value, CultureInfo.InvariantCulture)
                 };
             }
 

@@ -24,10 +24,9 @@ namespace EPiServer.Integration.Construction
             foreach (string key in metaObjects.Keys)
             {                                            
                 MetaObject metaObject = metaObjects[key];
-                // A null meta object ends the loop and returns what was gathered so far, so later
-                // languages are not read.
+                // A language whose meta object is null is skipped; later languages are still read.
                 if (metaObject == null)
-                    return metaFields;
+                    continue;
                 var ht = metaObject.GetValues();
                 var objectValue = MetaHelper.GetMetaFieldValue(metaField, ht[metaField.Name]);             
                 

@@ -65,7 +65,7 @@ namespace EPiServer.Integration.Persistence
 			this._catalogSystem.SaveCatalogEntry(catalogEntryDto);
             {
                 // Meta objects are saved only after SaveCatalogEntry, so a newly created entry has
-                // its stored id before its meta field values are written.
+                // its stored id before its meta field values are written under it.
                 var metaContext = this._metaDataContext.Clone();
                 metaContext.UseCurrentThreadCulture = false;
                 foreach (var key in languageDependentMetaObjects.Keys)
@@ -73,6 +73,7 @@ namespace EPiServer.Integration.Persistence
                     // Each meta object is accepted under its own language so that values of one
                     // language do not overwrite another.
                     metaContext.Language = key;
+                    languageDependentMetaObjects[key].ObjectId = catalogEntryDto.CatalogEntry[0].CatalogEntryId;
                     languageDependentMetaObjects[key].AcceptChanges(metaContext);
                 }
             }
@@ -128,14 +129,15 @@ namespace EPiServer.Integration.Persistence
 			{
 				// SEO rows are keyed by language, URI and application, so a changed URI adds a new
 				// row and leaves the old one in place.
-				CatalogEntryDto.CatalogItemSeoRow catalogItemSeoRow = entryDto.CatalogItemSeo.FindByLanguageCodeUriApplicationId(current.LanguageCode, current.Uri, AppContext.Current.ApplicationId);
+				CatalogEntryDto.CatalogItemSeoRow catalogItemSeoRow = entryDto.CatalogItemSeo.FindByLanguageCodeUriApplicationId(current.LanguageCode, current.Uri, (catalogEntry.ApplicationId.HasValue ? catalogEntry.ApplicationId.Value : AppContext.Current.ApplicationId));
 				if (catalogItemSeoRow == null)
 				{
 					catalogItemSeoRow = entryDto.CatalogItemSeo.NewCatalogItemSeoRow();
                     catalogItemSeoRow.ApplicationId = (catalogEntry.ApplicationId.HasValue ? catalogEntry.ApplicationId.Value : AppContext.Current.ApplicationId);
 					catalogItemSeoRow.LanguageCode = current.LanguageCode;
 					catalogItemSeoRow.Uri = current.Uri;
-					// For a new entry this id is still the temporary one of the unsaved row.
+					// For a new entry this id is still the temporary one of the unsaved row; the
+					// save replaces it with the stored id.
 					catalogItemSeoRow.CatalogEntryId = entryDto.CatalogEntry[0].CatalogEntryId;
 				}
 				catalogItemSeoRow.UriSegment = current.UriSegment;

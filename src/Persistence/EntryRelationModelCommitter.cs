@@ -31,9 +31,12 @@ namespace EPiServer.Integration.Persistence
         {
             var relationGroup = new CatalogRelationResponseGroup(CatalogRelationResponseGroup.ResponseGroup.CatalogEntry);
             var entryGroup = new CatalogEntryResponseGroup(CatalogEntryResponseGroup.ResponseGroup.Nodes);
-            // The child code must exist; an unknown code leaves child null and the lookup below
-            // throws.
+            // The child code must exist; an unknown code fails the save.
             var child = _catalogSystem.GetCatalogEntry(relation.ChildEntryCode, entryGroup);
+            if (child == null)
+            {
+                throw new Exception(string.Format("Entry {0} could not be found", relation.ChildEntryCode));
+            }
             var relationDto = _catalogSystem.GetCatalogRelationDto(0, 0, entry.CatalogEntryId, "", relationGroup);
             if (relationDto != null)
             {

@@ -112,10 +112,8 @@ namespace EPiServer.Integration.Persistence
         {
             foreach (var seoInfo in catalogNode.SeoInfo)
             {
-                // Lookup uses the current application id, but new rows may take
-                // catalogNode.ApplicationId, so such rows are not found on a later call and a new
-                // one is created.
-                var seoRow = nodeDto.CatalogItemSeo.FindByLanguageCodeUriApplicationId(seoInfo.LanguageCode, seoInfo.Uri, AppContext.Current.ApplicationId);
+                // Lookup uses the same application id that new rows take.
+                var seoRow = nodeDto.CatalogItemSeo.FindByLanguageCodeUriApplicationId(seoInfo.LanguageCode, seoInfo.Uri, catalogNode.ApplicationId.HasValue ? catalogNode.ApplicationId.Value : AppContext.Current.ApplicationId);
 
                 if (seoRow == null)
                 {

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Mediachase.Commerce.Catalog;
 using Mediachase.Commerce.Catalog.Dto;
@@ -25,8 +26,12 @@ namespace EPiServer.Integration.Persistence
         {
             var relationGroup = new CatalogRelationResponseGroup(CatalogRelationResponseGroup.ResponseGroup.CatalogNode);
             var nodeGroup = new CatalogNodeResponseGroup(CatalogNodeResponseGroup.ResponseGroup.CatalogNodeFull);
-            // The child must exist; an unknown code leaves child null and the match below throws.
+            // The child must exist; an unknown code fails the save.
             var child = _catalogSystem.GetCatalogNode(relation.ChildNodeCode, nodeGroup);
+            if (child == null)
+            {
+                throw new Exception(string.Format("Node {0} could not be found", relation.ChildNodeCode));
+            }
             var relationDto = _catalogSystem.GetCatalogRelationDto(0, node.CatalogNodeId, 0, "", relationGroup);
             if (relationDto != null)
             {

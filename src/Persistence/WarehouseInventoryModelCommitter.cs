@@ -39,10 +39,11 @@ namespace EPiServer.Integration.Persistence
                         WarehouseCode = warehouse.Code
                     };
                 }
-                // TryParse sets the output to the default enum value on failure, so the initial
-                // Enabled is lost for text that does not parse.
-                InventoryTrackingStatus inventoryStatus = InventoryTrackingStatus.Enabled;
-                Enum.TryParse<InventoryTrackingStatus>(warehouseInventory.InventoryStatus, out inventoryStatus);
+                // TryParse sets the output to the default enum value on failure, so text that does
+                // not parse is given Enabled afterwards.
+                InventoryTrackingStatus inventoryStatus;
+                if (!Enum.TryParse<InventoryTrackingStatus>(warehouseInventory.InventoryStatus, out inventoryStatus))
+                    inventoryStatus = InventoryTrackingStatus.Enabled;
                 warehouseInventoryEntry.AllowBackorder = warehouseInventory.AllowBackorder;
                 warehouseInventoryEntry.AllowPreorder = warehouseInventory.AllowPreorder;
                 warehouseInventoryEntry.BackorderAvailabilityDate = warehouseInventory.BackorderAvailabilityDate;

@@ -26,7 +26,7 @@ namespace EPiServer.Integration.Models.Catalog
         /// Gets or sets the weight quantity
         /// </summary>
         [XmlElement("Weight")]
-        public int Weight { get; set; }
+        public decimal Weight { get; set; }
 
         /// <summary>
         /// Gets or sets the tax category.

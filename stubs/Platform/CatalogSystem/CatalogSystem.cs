@@ -153,21 +153,7 @@ namespace Mediachase.Commerce.Catalog
 
         public CatalogEntryDto GetCatalogEntryDto(string code, CatalogEntryResponseGroup responseGroup) => Use(s => Copy(new CatalogEntryDto(), s.Entries.CatalogEntry, r => code != null && r.Code == code));
 
-        // Besides the rows, stores the meta objects packed into SerializedData under the entry's final id.
-        public void SaveCatalogEntry(CatalogEntryDto dto) => Use(s =>
-        {
-            var packed = dto.CatalogEntry.Where(r => r.RowState == DataRowState.Added || r.RowState == DataRowState.Modified)
-                .Select(r => Tuple.Create(r, MetaObjectSerialized.Find(r.SerializedData))).Where(t => t.Item2 != null).ToList();
-            Save(dto, s.Entries);
-            foreach (var item in packed)
-            {
-                foreach (var pair in item.Item2.Objects)
-                {
-                    pair.Value.ObjectId = item.Item1.CatalogEntryId;
-                    pair.Value.AcceptChanges(new MetaDataContext { UseCurrentThreadCulture = false, Language = pair.Key });
-                }
-            }
-        });
+        public void SaveCatalogEntry(CatalogEntryDto dto) => Use(s => Save(dto, s.Entries));
 
         public void DeleteCatalogEntry(int catalogEntryId, bool recursive) => Use(s =>
         {

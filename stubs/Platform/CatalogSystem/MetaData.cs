@@ -108,8 +108,7 @@ namespace Mediachase.MetaDataPlus
 
         internal MetaClass MetaClass { get; }
 
-        // Re-keyed by the catalog stand-in when a new entry gets its stored id.
-        internal int ObjectId { get; set; }
+        public int ObjectId { get; set; }
 
         public DateTime Created { get; set; }
         public string CreatorId { get; set; }
@@ -232,7 +231,6 @@ namespace Mediachase.Commerce.Storage
 {
     using System.Collections.Generic;
     using System.Linq;
-    using System.Runtime.CompilerServices;
     using System.Text;
     using Mediachase.MetaDataPlus;
     using Mediachase.MetaDataPlus.Configurator;
@@ -257,28 +255,14 @@ namespace Mediachase.Commerce.Storage
         }
     }
 
-    // Packs meta objects per language; the catalog stand-in finds the objects again from BinaryValue.
+    // Packs meta objects per language; BinaryValue names their languages. The values themselves are
+    // stored by MetaObject.AcceptChanges.
     public class MetaObjectSerialized
     {
-        private static readonly ConditionalWeakTable<byte[], MetaObjectSerialized> Packed = new ConditionalWeakTable<byte[], MetaObjectSerialized>();
+        private readonly Dictionary<string, MetaObject> _objects = new Dictionary<string, MetaObject>();
 
-        internal readonly Dictionary<string, MetaObject> Objects = new Dictionary<string, MetaObject>();
+        public void AddMetaObject(string language, MetaObject metaObject) => _objects[language] = metaObject;
 
-        public void AddMetaObject(string language, MetaObject metaObject) => Objects[language] = metaObject;
-
-        public byte[] BinaryValue
-        {
-            get
-            {
-                var bytes = Encoding.UTF8.GetBytes(string.Join(",", Objects.Keys));
-                Packed.Add(bytes, this);
-                return bytes;
-            }
-        }
-
-        internal static MetaObjectSerialized Find(byte[] bytes)
-        {
-            return bytes != null && Packed.TryGetValue(bytes, out var result) ? result : null;
-        }
+        public byte[] BinaryValue => Encoding.UTF8.GetBytes(string.Join(",", _objects.Keys));
     }
 }
