@@ -75,9 +75,12 @@ namespace EPiServer.Integration.Jobs
                 // Content goes under the site's start page, or the root page when the current site
                 // has no start page.
                 importer.DestinationRoot = (ContentReference.IsNullOrEmpty(SiteDefinition.Current.StartPage)) ? ContentReference.RootPage : SiteDefinition.Current.StartPage;
-                // FileShare.Read lets other readers open the package while the import runs.
-                importer.Stream = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                importer.Import();
+                // FileShare.Read lets other readers open the package while the import runs; the
+                // file is closed when the import ends or fails.
+                using (importer.Stream = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    importer.Import();
+                }
 
                 string history = ReportStatus(importer);
                 // Warnings alone still count as success; any error turns the whole report, errors

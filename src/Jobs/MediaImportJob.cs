@@ -136,10 +136,8 @@ namespace EPiServer.Integration.Jobs
                     // import phase
                     if (retValue)
                     {
-                        // This check is on null only, while GetStreamSource treats an empty path
-                        // as no archive, so an empty path reports a zip start but reads a plain
-                        // file.
-                        if (_archivePath != null)  // if we are importing from a zip archive
+                        // As in GetStreamSource, an empty path means no archive.
+                        if (!string.IsNullOrEmpty(_archivePath))  // if we are importing from a zip archive
                         {
                             _messages.AddStartZipMessage(_xmlFilePath);
                         }

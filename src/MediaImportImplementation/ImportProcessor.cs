@@ -263,7 +263,7 @@ namespace EPiServer.Integration.MediaImportImplementation
             // The transaction scope is opened only when there is at least one mapping.
             if (media.CatalogEntryMappings.Count > 0 || media.CatalogNodeMappings.Count > 0)
             {
-                using (new TransactionScope())
+                using (var scope = new TransactionScope())
                 {
                     foreach (CatalogMapping mapping in media.CatalogEntryMappings)
                     {
@@ -274,6 +274,8 @@ namespace EPiServer.Integration.MediaImportImplementation
                     {
                         UpdateNodeMappings(mediaType, contentGuids, mapping);
                     }
+
+                    scope.Complete();
                 }
             }
         }
@@ -422,9 +424,8 @@ namespace EPiServer.Integration.MediaImportImplementation
             }
 
             // Each segment is looked up by exact name under the previous one and created if
-            // absent; "a/b" gives root/a/b. An empty segment, as from "a//b", is still used as a
-            // name.
-            List<string> contentFolderUriSegments = contentFolderUri.Split('/').ToList();
+            // absent; "a/b" gives root/a/b. Empty segments, as from "a//b", are left out.
+            List<string> contentFolderUriSegments = contentFolderUri.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             List<ContentReference> folders = new List<ContentReference>();
             ContentReference parent = this._mediaRootFolder;
 

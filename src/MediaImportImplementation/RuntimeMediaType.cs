@@ -54,8 +54,11 @@ namespace EPiServer.Integration.MediaImportImplementation
         public bool CanSetProperty(string name, object value)
         {
             RuntimeProperty registered;
+            // Null can be set on a reference or nullable type only.
             bool result = _properties.TryGetValue(name, out registered)
-                && registered.Type.IsAssignableFrom(value.GetType());
+                && (value == null
+                    ? !registered.Type.IsValueType || Nullable.GetUnderlyingType(registered.Type) != null
+                    : registered.Type.IsAssignableFrom(value.GetType()));
             return result;
         }
 

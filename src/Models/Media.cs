@@ -29,12 +29,12 @@ namespace EPiServer.Integration.Models
         }
 
         /// <summary>
-        /// Copy constructor: the blob and every list item are copied, so changes to the copy do not
-        /// reach the source lists.
+        /// Copy constructor: the blob, where set, and every list item are copied, so changes to the
+        /// copy do not reach the source lists.
         /// </summary>
         public Media(Media source)
         {
-            MediaBlob blobCopy = new MediaBlob(source.Blob);
+            MediaBlob blobCopy = source.Blob == null ? null : new MediaBlob(source.Blob);
             var propertyValues = CopyList(source.PropertyValues, p => new PropertyValue(p));
             var catalogEntryMappings = CopyList(source.CatalogEntryMappings, e => new CatalogMapping(e));
             var catalogNodeMappings = CopyList(source.CatalogNodeMappings, e => new CatalogMapping(e));
