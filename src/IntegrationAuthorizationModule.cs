@@ -34,7 +34,7 @@ namespace EPiServer.Integration
 		{
 			if (HttpContext.Current.User == null
 				|| HttpContext.Current.User.Identity == null
-				|| HttpContext.Current.User.Identity.Name == null)
+				|| string.IsNullOrEmpty(HttpContext.Current.User.Identity.Name))
 			{
 				var authentication = HttpContext.Current.GetOwinContext().Authentication;
 				// The OWIN user exists only when a cookie or bearer token was accepted earlier in

@@ -29,8 +29,8 @@ namespace EPiServer.Integration
                 // Current buffer policy selector is read before replacement so the streaming
                 // policy can wrap it.
                 var policySelector = (System.Web.Http.Hosting.IHostBufferPolicySelector)config.Services.GetService(typeof(System.Web.Http.Hosting.IHostBufferPolicySelector));
-                // Always include error details in responses
-                config.IncludeErrorDetailPolicy = System.Web.Http.IncludeErrorDetailPolicy.Always;
+                // Error details go to local callers only
+                config.IncludeErrorDetailPolicy = System.Web.Http.IncludeErrorDetailPolicy.LocalOnly;
                 config.DependencyResolver = _resolver;
                 // This one disables the buffering of the requests input stream. Doing so, we gain the possibility to
                 // receive really big POST request entity bodies

@@ -95,7 +95,9 @@ namespace EPiServer.Integration.Tests
             var outside = Get($"export/catalog/x?name=..%2F..%2F..%2F..%2F..%2F..%2Fc{_id}");
             Assert.Equal(HttpStatusCode.BadRequest, outside.StatusCode);
             Assert.Contains("Invalid catalog name", outside.Content.ReadAsStringAsync().Result);
-            Assert.Equal(HttpStatusCode.InternalServerError, Get($"export/catalog/c{_id}").StatusCode);
+            var unknown = Get($"export/catalog/c{_id}");
+            Assert.Equal(HttpStatusCode.InternalServerError, unknown.StatusCode);
+            Assert.Equal("{\"Message\":\"Export File could not be created\"}", unknown.Content.ReadAsStringAsync().Result);
         }
 
         [Theory]

@@ -80,6 +80,12 @@ namespace EPiServer.Integration.Tests
             Same(changed, Read(prices + "/" + id));
             Assert.Equal(2, Read("entries/" + entry)["Prices"].Count());
 
+            // Under another entry's code the price is not found, and stays as it is.
+            var other = "entries/" + NewEntry("O") + "/prices/" + id;
+            Assert.Equal(HttpStatusCode.NotFound, Call(Put, other, Price("DEFAULT", "USD", "1", "UserName", id)).Item1);
+            Assert.Equal(HttpStatusCode.NotFound, Call(Delete, other).Item1);
+            Same(changed, Read(prices + "/" + id));
+
             Assert.Equal(id, (long)Call(Delete, prices + "/" + id).Item2["PriceValueId"]);
             Assert.Equal(HttpStatusCode.NotFound, Call(Get, prices + "/" + id).Item1);
             Assert.Equal(HttpStatusCode.NotFound, Call(Get, "entries/No" + _id + "/prices").Item1);
@@ -103,6 +109,11 @@ namespace EPiServer.Integration.Tests
             north["SortOrder"] = 9;
             Assert.Equal(HttpStatusCode.NoContent, Call(Put, "warehouses/WN" + _id, north).Item1);
             Same(north, Read("warehouses/WN" + _id));
+            // The route names the warehouse that is written, whatever code the body has.
+            var moved = (JObject)north.DeepClone();
+            moved["Code"] = south;
+            Assert.Equal(HttpStatusCode.NoContent, Call(Put, "warehouses/WN" + _id, moved).Item1);
+            Assert.Equal(south, (string)Read("warehouses/" + south)["Name"]);
 
             Same(north, Call(Delete, "warehouses/WN" + _id).Item2);
             Assert.Equal(HttpStatusCode.NotFound, Call(Get, "warehouses/WN" + _id).Item1);
@@ -141,13 +152,11 @@ namespace EPiServer.Integration.Tests
             var first = long.Parse(Call(Post, prices, Price("DEFAULT", "USD", "1", "PriceGroup")).Item3.Headers.Location.Segments.Last());
             var replaced = Call(Post, prices, Price("DEFAULT", "USD", "2", "NoSuchType", first));
             Assert.EndsWith("/prices/" + first, replaced.Item3.Headers.Location.AbsolutePath);
-            // A PUT whose body has no id saves a new price next to the one the route names.
+            Assert.Equal("2 AllCustomers", (decimal)Read(prices).Single()["UnitPrice"] + " " + Read(prices)[0]["PriceTypeId"]);
+            // A PUT whose body has no id replaces the price the route names.
             Call(Put, prices + "/" + first, Price("DEFAULT", "USD", "3", "UserName"));
-            var saved = Read(prices);
-            Assert.Equal(new[] { 2m, 3m }, saved.Select(p => (decimal)p["UnitPrice"]));
-            Assert.Equal(first, (long)saved[0]["PriceValueId"]);
-            Assert.Equal("AllCustomers", (string)saved[0]["PriceTypeId"]);
-            Assert.NotEqual(first, (long)saved[1]["PriceValueId"]);
+            var saved = Read(prices).Single();
+            Assert.Equal(first + " 3 UserName", saved["PriceValueId"] + " " + (decimal)saved["UnitPrice"] + " " + saved["PriceTypeId"]);
         }
 
         [Fact]
@@ -158,7 +167,8 @@ namespace EPiServer.Integration.Tests
             Call(Post, ofA, Stock(a, north, "1"));
             Call(Post, ofA, Stock(a, south, "2"));
             Call(Post, ofB, Stock(b, north, "3"));
-            Call(Put, ofA + "/" + north, Stock(a, north, "4", "NoSuchStatus"));
+            // The route names the inventory that is written, whatever entry and warehouse the body has.
+            Call(Put, ofA + "/" + north, Stock(b, south, "4", "NoSuchStatus"));
             // A body naming an unknown warehouse stores nothing.
             Assert.Equal(HttpStatusCode.Created, Call(Post, ofB, Stock(b, "No" + _id, "5")).Item1);
             Call(Delete, ofA + "/" + south);
@@ -166,7 +176,7 @@ namespace EPiServer.Integration.Tests
             var left = Read(ofA).Single();
             Assert.Equal(north, (string)left["WarehouseCode"]);
             Assert.Equal(4m, (decimal)left["InStockQuantity"]);
-            Assert.Equal("Disabled", (string)left["InventoryStatus"]);
+            Assert.Equal("Enabled", (string)left["InventoryStatus"]);
             Assert.Equal(3m, (decimal)Read(ofB).Single()["InStockQuantity"]);
         }
     }

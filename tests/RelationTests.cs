@@ -82,6 +82,9 @@ namespace EPiServer.Integration.Tests
             Assert.Equal(new[] { N(1), N(2) }, Get(path).Codes("NodeCode"));
             _site.Call(NoContent, "PUT", path + "/" + N(2), new { NodeCode = N(2), SortOrder = 9 });
             Assert.Equal(9, (int)Get(path + "/" + N(2))["SortOrder"]);
+            // The route names the relation that is written, whatever node the body has.
+            _site.Call(NoContent, "PUT", path + "/" + N(2), new { NodeCode = N(3), SortOrder = 7 });
+            Assert.Equal(new[] { N(1) + " 4", N(2) + " 7" }, Get(path).Select(x => x["NodeCode"] + " " + x["SortOrder"]));
             Assert.Equal(new[] { "Node " + N(1), "Node " + N(2) }, Get("entries/" + E(1))["Nodes"].Codes("Title"));
             Assert.Equal(E(1), (string)Get("nodes/" + N(1))["Entries"].Single()["Title"]);
             Assert.Equal(new[] { E(2), E(3) }, Get("catalogs/Cat" + _id)["Entries"].Codes("Title"));
@@ -106,6 +109,10 @@ namespace EPiServer.Integration.Tests
             var accessories = Get(path + "/Accessories");
             Assert.Equal("b", (string)accessories["Description"]);
             Assert.Equal(new[] { E(2) + " Required", E(3) + " Required" }, accessories["EntryAssociations"].Select(x => x["CatalogEntryCode"] + " " + x["Type"]));
+            // The route names the association that is written, whatever name the body has.
+            _site.Call(NoContent, "PUT", path + "/accessories", new { Name = "Other", Description = "c", EntryAssociations = new object[0] });
+            Assert.Equal("c", (string)Get(path + "/Accessories")["Description"]);
+            Missing(path + "/Other");
             Assert.Equal("CrossSell", (string)Delete(path + "/CrossSell")["Name"]);
             Missing(path + "/CrossSell");
             Missing("entries/X" + _id + "/associations");

@@ -46,13 +46,14 @@ namespace EPiServer.Integration.Configuration
         }
 
         /// <summary>
-        /// Only drops the reference; the container itself is not disposed here, so the owner of a
-        /// nested container keeps responsibility for it.
+        /// Disposes the container, the nested one of a request scope with its per-request
+        /// instances, and drops the reference.
         /// </summary>
         protected virtual void Dispose(Boolean disposing)
         {
             if (disposing)
             {
+                _container.Dispose();
                 _container = null;           
             }
         }

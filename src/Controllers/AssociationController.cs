@@ -157,9 +157,9 @@ namespace EPiServer.Integration.Controllers
 
             try
             {
-                // The saved association comes from the request body, and its name is not checked
-                // against the {name} route value. If the body carries a different name, a
-                // different association is written and the one found above is left as it is.
+                // The saved association comes from the request body under the name of the one
+                // found above, so the association the route names is the one written.
+                association.Name = requestedAssociation.Name;
                 _associationModelCommitter.SaveCatalogAssociation(catalogEntryDto, association);
             }
             catch (Exception ex)

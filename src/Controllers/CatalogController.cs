@@ -115,9 +115,9 @@ namespace EPiServer.Integration.Controllers
 
             try
             {
-                // The body's catalog is saved as given, and its Name is not compared with the
-                // {name} in the route. The lookup above only makes sure the named catalog exists,
-                // so that a missing one returns 404.
+                // The body's catalog is saved under the name of the catalog the route names. The
+                // lookup above makes sure it exists, so that a missing one returns 404.
+                catalog.Name = requestedCatalog.Name;
                 _catalogModelCommitter.SaveCatalog(catalog);
             }
             catch (Exception ex)

@@ -161,9 +161,9 @@ namespace EPiServer.Integration.Controllers
 
             try
             {
-                // The entry is saved from the request body together with the calling principal.
-                // The route {code} is only used to check that the entry exists and is not compared
-                // with the body's Code.
+                // The entry is saved from the request body together with the calling principal,
+                // under the route {code}.
+                catalogEntry.Code = code;
                 _entryModelCommitter.SaveCatalogEntryDto(catalogEntry, RequestContext.Principal);
             }
             catch (Exception ex)

@@ -262,9 +262,10 @@ namespace EPiServer.Integration.Controllers
 
             try
             {
-                // The save uses the body, not the route's childCode and relationType, so a body
-                // naming a different child or type writes that relation and leaves the addressed
-                // one unchanged.
+                // The save uses the body under the route's childCode and relationType, so the
+                // addressed relation is the one written.
+                relation.ChildEntryCode = childCode;
+                relation.RelationType = relationType;
                 _entryRelationModelCommitter.SaveCatalogEntryRelation(entry, relation);
             }
             catch (Exception ex)

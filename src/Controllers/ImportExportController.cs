@@ -324,8 +324,9 @@ namespace EPiServer.Integration.Controllers
                     ZipHelper.CreateZip(directoryInfo.FullName, directoryInfo.FullName + ".zip");
 
                     // This stream is not disposed here. StreamContent takes it over and reads it
-                    // when the response body is sent, after this method has returned.
-                    var fs = new System.IO.FileStream(directoryInfo.FullName + ".zip", System.IO.FileMode.Open);
+                    // when the response body is sent, after this method has returned; closing it
+                    // then deletes the zip.
+                    var fs = new System.IO.FileStream(directoryInfo.FullName + ".zip", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read, 4096, System.IO.FileOptions.DeleteOnClose);
 
                     response.Content = new StreamContent(fs);
                     response.Content.Headers.ContentType = new MediaTypeHeaderValue(ExportHeaderContentType);
@@ -335,14 +336,14 @@ namespace EPiServer.Integration.Controllers
                         };
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw CreateResponseException(ex.StackTrace, HttpStatusCode.InternalServerError);
+                throw CreateResponseException(ExportCreationErrorMessage, HttpStatusCode.InternalServerError);
             }
             finally
             {
                 // This runs on success and failure alike. Only the working folder is removed; the
-                // zip file beside it stays for the response stream.
+                // zip file beside it stays until the response stream is closed.
                 if (System.IO.Directory.Exists(directoryInfo.FullName))
                 {
                     System.IO.Directory.Delete(directoryInfo.FullName, true);
@@ -402,12 +403,11 @@ namespace EPiServer.Integration.Controllers
                     throw CreateResponseException(ExportCreationErrorMessage, HttpStatusCode.InternalServerError);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // This also catches the HttpResponseException thrown on line 364. The response
-                // then carries the stack trace instead of ExportCreationErrorMessage, still with
-                // status 500.
-                throw CreateResponseException(ex.StackTrace, HttpStatusCode.InternalServerError);
+                // This also catches the HttpResponseException thrown above; the response carries
+                // ExportCreationErrorMessage either way, with status 500.
+                throw CreateResponseException(ExportCreationErrorMessage, HttpStatusCode.InternalServerError);
             }
 
             return response;
@@ -460,11 +460,11 @@ namespace EPiServer.Integration.Controllers
 
                 throw CreateResponseException(FileUploadErrorMessage, HttpStatusCode.InternalServerError);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // This also catches the exception thrown on line 414. A request with no file part
-                // therefore gets the stack trace, not FileUploadErrorMessage.
-                throw CreateResponseException(ex.StackTrace, HttpStatusCode.InternalServerError);
+                // This also catches the exception thrown above, so a request with no file part
+                // gets FileUploadErrorMessage too.
+                throw CreateResponseException(FileUploadErrorMessage, HttpStatusCode.InternalServerError);
             }
         }
 

@@ -203,8 +203,10 @@ namespace EPiServer.Integration.Controllers
 
             try
             {
-                // The save uses the body, so a body with a different key or type writes that asset
-                // and leaves the addressed one as it was.
+                // The save uses the body under the route's key and type, so the addressed asset is
+                // the one written.
+                asset.AssetKey = assetKey;
+                asset.AssetType = assetType;
                 _assetModelCommitter.SaveCatalogEntryItemAsset(entry, asset);
             }
             catch (Exception ex)
@@ -425,8 +427,9 @@ namespace EPiServer.Integration.Controllers
 
             try
             {
-                // The route key and type only gate the request; the body decides which asset is
-                // written.
+                // The route key and type name the asset that is written.
+                asset.AssetKey = assetKey;
+                asset.AssetType = assetType;
                 _assetModelCommitter.SaveCatalogNodeItemAsset(node, asset);
             }
             catch (Exception ex)

@@ -219,7 +219,7 @@ namespace EPiServer.Integration.Controllers
             }
 
             // This lookup only decides between 404 and saving; the save itself works from the
-            // request body, so the code in the body is what gets written.
+            // request body under the code of the route.
             var catalogNodeToUpdate = _catalogSystem.GetCatalogNode(code, _fullResponseGroup);
 
             if (catalogNodeToUpdate == null)
@@ -229,6 +229,7 @@ namespace EPiServer.Integration.Controllers
 
             try
             {
+                catalogNode.Code = code;
                 _nodeModelCommitter.SaveCatalogNodeDto(catalogNode, RequestContext.Principal);
             }
             catch (Exception e)

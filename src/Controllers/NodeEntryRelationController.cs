@@ -220,8 +220,8 @@ namespace EPiServer.Integration.Controllers
             }
             try
             {
-                // The relation from the body is saved, not the row that was found, so a different
-                // node code in the body changes which relation is written.
+                // The relation from the body is saved under the node the route names.
+                relation.NodeCode = nodeCode;
                 _nodeEntryRelationModelCommitter.SaveNodeEntryRelation(entry, relation);
             }
             catch (Exception e)

@@ -232,6 +232,7 @@ namespace EPiServer.Integration.Controllers
             }
             try
             {
+                relation.ChildNodeCode = childCode;
                 _nodeRelationModelCommitter.SaveCatalogNodeRelation(node, relation);
             }
             catch (Exception e)

@@ -113,10 +113,9 @@ namespace EPiServer.Integration.Controllers
                 return NotFound();
             }
 
-            // The price is looked up by id alone, so an id belonging to another entry is still
-            // found and returned under this code.
+            // A price of another entry is not found under this code.
             var priceValue = _priceDetailService.Get(priceValueId);
-            if (priceValue == null)
+            if (priceValue == null || priceValue.CatalogKey.CatalogEntryCode != catalogEntry.ID)
             {
                 return NotFound();
             }
@@ -197,16 +196,17 @@ namespace EPiServer.Integration.Controllers
                 return NotFound();
             }
 
-            // The price only has to exist; the save below takes its values from the request body
-            // and the entry.
+            // The price has to exist for this entry; the save below takes its values from the
+            // request body and writes them to the price the route names.
             var priceValue = _priceDetailService.Get(priceValueId);
-            if (priceValue == null)
+            if (priceValue == null || priceValue.CatalogKey.CatalogEntryCode != catalogEntry.ID)
             {
                 return NotFound();
             }
 
             try
             {
+                price.PriceValueId = priceValueId;
                 _priceModelCommitter.SavePrice(catalogEntry, price);
             }
             catch (Exception ex)
@@ -244,7 +244,7 @@ namespace EPiServer.Integration.Controllers
             }
 
             var priceValue = _priceDetailService.Get(priceValueId);
-            if (priceValue == null)
+            if (priceValue == null || priceValue.CatalogKey.CatalogEntryCode != catalogEntry.ID)
             {
                 return NotFound();
             }

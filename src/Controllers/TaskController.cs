@@ -76,9 +76,8 @@ namespace EPiServer.Integration.Controllers
             _logger.LogGet(nameof(GetTaskLogById), Request, new[] { taskId.ToString() });
             
             var response = _taskManager.GetMessages(taskId);
-            // An empty log is treated like a failed lookup, so a task with no messages yet gives a
-            // 500, not an empty list.
-            if (response == null || response.Count <= 0) throw new Exception(TaskManagerFailureMessage);
+            // Only a failed lookup gives a 500; a task with no messages yet gives an empty list.
+            if (response == null) throw new Exception(TaskManagerFailureMessage);
 
             var mappedResponse = response.Select(tm => new JobMessage(tm)).ToList();
             return mappedResponse;

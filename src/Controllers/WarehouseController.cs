@@ -151,8 +151,7 @@ namespace EPiServer.Integration.Controllers
                 return BadRequest(ModelState);
             }
 
-            // Only the code in the route is checked; the save uses the body, whose code may differ
-            // from it.
+            // The save uses the body under the code of the route.
             var existing = _warehouseRepository.List().FirstOrDefault(x => x.Code == warehouseCode);
             if (existing == null)
             {
@@ -160,6 +159,7 @@ namespace EPiServer.Integration.Controllers
             }
             try
             {
+                warehouse.Code = existing.Code;
                 _warehouseModelCommitter.SaveWarehouse(warehouse);
             }
             catch (Exception e)

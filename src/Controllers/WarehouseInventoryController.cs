@@ -110,8 +110,9 @@ namespace EPiServer.Integration.Controllers
             if (entry == null)
                 return NotFound();
             try {
-                // The body's own warehouse code decides where the inventory is saved; the route
-                // entry code is only checked for existence and is not compared with the body.
+                // The body's own warehouse code decides where the inventory is saved; the entry
+                // is the one the route names.
+                warehouseInventory.CatalogEntryCode = code;
                 _warehouseInventoryModelCommitter.SaveWarehouseInventory(warehouseInventory);
             }
             catch (Exception exception) {
@@ -141,12 +142,13 @@ namespace EPiServer.Integration.Controllers
             var entry = _catalogSystem.GetCatalogEntry(code, _fullResponseGroup);
             if (entry == null)
                 return NotFound();
-            // Route warehouse code is only checked to exist; the save below uses the warehouse
-            // code from the body, so it can write to a different warehouse than the URL names.
+            // The save below writes the inventory of the entry and warehouse the route names.
             var warehouse = _warehouseRepository.List().FirstOrDefault(x => x.Code == warehouseCode);
             if (warehouse == null)
                 return NotFound();
             try {
+                warehouseInventory.CatalogEntryCode = code;
+                warehouseInventory.WarehouseCode = warehouseCode;
                 _warehouseInventoryModelCommitter.SaveWarehouseInventory(warehouseInventory);
             }
             catch (Exception exception) {
