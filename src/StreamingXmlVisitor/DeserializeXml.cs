@@ -106,8 +106,7 @@ namespace EPiServer.Integration.StreamingXmlVisitor
             {
                 string assemblyName = Assembly.GetExecutingAssembly().GetName().Name + ".Dynamic";
                 _namespace = typeof(DeserializeXml).Namespace + ".Dynamic";
-                AppDomain currentDomain = AppDomain.CurrentDomain;
-                _assemblyBuilder = currentDomain.DefineDynamicAssembly(new AssemblyName(assemblyName), AssemblyBuilderAccess.Run);
+                _assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName(assemblyName), AssemblyBuilderAccess.Run);
                 _moduleBuilder = _assemblyBuilder.DefineDynamicModule("dynamic");
                 _typeIndex = 0;
             }
@@ -124,8 +123,7 @@ namespace EPiServer.Integration.StreamingXmlVisitor
             // compares against the reader's current element.
             typeBuilder.SetCustomAttribute(new CustomAttributeBuilder(constructor, new object[] { elementName }));
 
-            Type type = typeBuilder.CreateType();
-            return type;
+            return typeBuilder.CreateType();
         }
 
         private class DeserializeXmlEnum : IXmlVisitor

@@ -35,12 +35,12 @@ namespace EPiServer.Integration.StreamingXmlVisitor
             }
         }
 
-        internal XmlSkeleton(SkeletonNodeType action, string elementName)
+        internal XmlSkeleton(SkeletonNodeType nodeType, string elementName)
         {
             if (elementName == null)
                 throw new ArgumentNullException("elementName");
             Parent = null;
-            NodeType = action;
+            NodeType = nodeType;
             ElementName = elementName;
         }
 

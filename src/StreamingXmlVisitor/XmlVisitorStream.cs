@@ -1,12 +1,8 @@
-using System.Xml.Schema;
-
 namespace EPiServer.Integration.StreamingXmlVisitor
 {
     using System;
     using System.Collections.Generic;
     using System.IO;
-    using System;
-    using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using System.Threading;
     using System.Threading.Tasks;

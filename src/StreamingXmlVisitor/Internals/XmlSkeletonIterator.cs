@@ -168,8 +168,7 @@ namespace EPiServer.Integration.StreamingXmlVisitor.Internals
 
         public IXmlVisitorContext GetXmlVisitorContext()
         {
-            var context = new VisitorContextView(this);
-            return context;
+            return new VisitorContextView(this);
         }
 
         /// <summary>
@@ -193,8 +192,7 @@ namespace EPiServer.Integration.StreamingXmlVisitor.Internals
                 linePosition = 0;
             }
 
-            var xmlContent = new ContentView(this, content, lineNumber, linePosition);
-            return xmlContent;
+            return new ContentView(this, content, lineNumber, linePosition);
         }
 
         /// <summary>
