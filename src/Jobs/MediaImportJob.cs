@@ -148,13 +148,13 @@ namespace EPiServer.Integration.Jobs
 
                         var globalAssetsRoot = SiteDefinition.Current.GlobalAssetsRoot;
 
-                        var fileManager = ServiceLocator.Current.GetInstance<BlobFactory>();
+                        var blobFactory = ServiceLocator.Current.GetInstance<BlobFactory>();
                         // used for content operations
                         var contentRepo = ServiceLocator.Current.GetInstance<IContentRepository>();
                         // use to query catalog nodes and media renditions
                         var catalogSystem = ServiceLocator.Current.GetInstance<ICatalogSystem>();
 
-                        var processor = new MediaImportImplementation.ImportProcessor(_messages, streams, fileManager,
+                        var processor = new MediaImportImplementation.ImportProcessor(_messages, streams, blobFactory,
                                                                                       contentRepo, catalogSystem);
                         ProcessXml(xmlSchema, streams, processor, cancellationToken);
                     }

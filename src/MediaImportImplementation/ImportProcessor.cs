@@ -154,8 +154,7 @@ namespace EPiServer.Integration.MediaImportImplementation
                 EditBinaryContent(mediaData, media);
             }
 
-            IList<Guid> saveIds = cachedRepository.Save(media.IntegrationId, mediaFolder);
-            return saveIds;
+            return cachedRepository.Save(media.IntegrationId, mediaFolder);
         }
 
         private void EditBinaryContent(MediaData media, Media source)
@@ -283,9 +282,8 @@ namespace EPiServer.Integration.MediaImportImplementation
         private void UpdateEntryMappings(
             RuntimeMediaType mediaType, IList<Guid> contentGuids, CatalogMapping mapping)
         {
-            // The response group is fixed at 32 and cast to the enum; GetCatalogEntryDto is called
-            // with it.
-            const CatalogEntryResponseGroup.ResponseGroup responseGroup = (CatalogEntryResponseGroup.ResponseGroup)32;
+            // The response group is fixed at ItemAssets; GetCatalogEntryDto is called with it.
+            const CatalogEntryResponseGroup.ResponseGroup responseGroup = CatalogEntryResponseGroup.ResponseGroup.ItemAssets;
 
             CatalogEntryDto entries = _catalogSystem.GetCatalogEntryDto(mapping.Code, new CatalogEntryResponseGroup(responseGroup));
 
@@ -341,7 +339,7 @@ namespace EPiServer.Integration.MediaImportImplementation
             RuntimeMediaType mediaType, IList<Guid> contentGuids, CatalogMapping mapping)
         {
             // Same fixed response group as for entries.
-            const CatalogNodeResponseGroup.ResponseGroup responseGroup = (CatalogNodeResponseGroup.ResponseGroup)32;
+            const CatalogNodeResponseGroup.ResponseGroup responseGroup = CatalogNodeResponseGroup.ResponseGroup.ItemAssets;
 
             CatalogNodeDto nodes = _catalogSystem.GetCatalogNodeDto(mapping.Code, new CatalogNodeResponseGroup(responseGroup));
 
@@ -405,8 +403,7 @@ namespace EPiServer.Integration.MediaImportImplementation
             System.Reflection.MethodInfo definition = typeof(ImportProcessor).GetMethod("ProcessMediaTyped", flags);
             System.Reflection.MethodInfo constructed = definition.MakeGenericMethod(runtimeType);
             // Binding fails unless the type arguments and signature fit ProcessMediaTypedDelegate.
-            var del = (ProcessMediaTypedDelegate)constructed.CreateDelegate(typeof(ProcessMediaTypedDelegate));
-            return del;
+            return (ProcessMediaTypedDelegate)constructed.CreateDelegate(typeof(ProcessMediaTypedDelegate));
         }
 
         public delegate void ProcessMediaTypedDelegate(
