@@ -62,22 +62,22 @@ namespace EPiServer.Integration.Construction
             var resource = new List<EntryAssociation>();
             // Fetches all associated entries in one call, keyed by CatalogEntryId; output order
             // follows the returned entries, not the input list.
-            var entryLists = _catalogSystem.GetCatalogEntries(entryAssociations.Select(x => x.Entry.CatalogEntryId).ToArray(),
+            var associatedEntries = _catalogSystem.GetCatalogEntries(entryAssociations.Select(x => x.Entry.CatalogEntryId).ToArray(),
                 new CatalogEntryResponseGroup(CatalogEntryResponseGroup.ResponseGroup.CatalogEntryFull));
-            foreach (var entryList in entryLists.Entry)
+            foreach (var associatedEntry in associatedEntries.Entry)
             {
                 // SingleOrDefault throws if two associations name the same entry id.
-                var entryAssociation = entryAssociations.SingleOrDefault(x => x.Entry.CatalogEntryId == entryList.CatalogEntryId);
+                var entryAssociation = entryAssociations.SingleOrDefault(x => x.Entry.CatalogEntryId == associatedEntry.CatalogEntryId);
                 // Entries are linked by their code (ID), not by numeric CatalogEntryId, so the
                 // href matches the entries endpoint.
                 resource.Add(new EntryAssociation
                     {
-                        CatalogEntryCode = entryList.ID,
+                        CatalogEntryCode = associatedEntry.ID,
                         Entry =
                         new ResourceLink
                             {
-                                Title = entryList.Name,
-                                Href = string.Format("/episerverapi/commerce/entries/{0}", entryList.ID),
+                                Title = associatedEntry.Name,
+                                Href = string.Format("/episerverapi/commerce/entries/{0}", associatedEntry.ID),
                                 Type = "CatalogEntry"
                             },
                         SortOrder = entryAssociation.SortOrder,

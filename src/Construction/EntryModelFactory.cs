@@ -99,7 +99,7 @@ namespace EPiServer.Integration.Construction
         /// Returns an empty model with zero counts when the page has no entries, so an out-of-range
         /// page gives no TotalPages.
         /// </summary>
-        public Entries CreatEntriesModel(string languageCode, int startPage, int pageSize)
+        public Entries CreateEntriesModel(string languageCode, int startPage, int pageSize)
         {
             var model = new Entries();
             int totalCount = 0;

@@ -34,12 +34,12 @@ namespace EPiServer.Integration.Construction
 
         public EPiServer.Integration.Models.Catalog.Node CreateNodeModel(CatalogNode node, string language)
         {
-            var catalogModel = new EPiServer.Integration.Models.Catalog.Node();
+            var model = new EPiServer.Integration.Models.Catalog.Node();
 
             var catalogDto = _catalogSystem.GetCatalogDto(node.CatalogId);
             if (catalogDto != null && catalogDto.Catalog.Count > 0)
             {
-                catalogModel.Catalog = catalogDto.Catalog.First().Name;
+                model.Catalog = catalogDto.Catalog.First().Name;
             }
 
             // The node DTO is loaded separately because the meta class id and sort order come from
@@ -49,7 +49,7 @@ namespace EPiServer.Integration.Construction
 
             if (metaClass != null)
             {
-                catalogModel.MetaClass = metaClass.Name;
+                model.MetaClass = metaClass.Name;
             }
 
             // A parent id of zero or less marks a root node, so no parent link or parent code is
@@ -59,27 +59,27 @@ namespace EPiServer.Integration.Construction
                 var parentNode = _catalogSystem.GetCatalogNode(node.ParentNodeId);
                 if (parentNode != null)
                 {
-                    catalogModel.ParentNode = new ResourceLink()
+                    model.ParentNode = new ResourceLink()
                     {
                         Title = parentNode.Name,
                         Href = string.Format("/episerverapi/commerce/nodes/{0}", parentNode.ID),
                         Type = "CatalogNode"
                     };
-                    catalogModel.ParentNodeCode = parentNode.ID;
+                    model.ParentNodeCode = parentNode.ID;
                 }
             }
 
-            catalogModel.Code = node.ID;
-            catalogModel.EndDate = node.EndDate;
-            catalogModel.IsActive = node.IsActive;
-            catalogModel.Name = node.Name;
-            catalogModel.StartDate = node.StartDate;
-            catalogModel.SortOrder = catalogNodeDto.CatalogNode.First().SortOrder;
+            model.Code = node.ID;
+            model.EndDate = node.EndDate;
+            model.IsActive = node.IsActive;
+            model.Name = node.Name;
+            model.StartDate = node.StartDate;
+            model.SortOrder = catalogNodeDto.CatalogNode.First().SortOrder;
 
             // Collections are filled after the scalar fields; metaClass may be null here and only
             // the meta field step checks for it.
-            InitializeCollections(catalogModel, node, language, metaClass, catalogDto);
-            return catalogModel;
+            InitializeCollections(model, node, language, metaClass, catalogDto);
+            return model;
         }
 
         private void InitializeCollections(EPiServer.Integration.Models.Catalog.Node model, CatalogNode node, string language, MetaClass metaClass, CatalogDto catalog)

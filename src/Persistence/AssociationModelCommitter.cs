@@ -27,7 +27,7 @@ namespace EPiServer.Integration.Persistence
         /// </summary>
         public void SaveCatalogAssociation(Entry entry, EPiServer.Integration.Models.Catalog.Association association)
         {
-            var documentationResponseGroup = new CatalogEntryResponseGroup(CatalogEntryResponseGroup.ResponseGroup.CatalogEntryFull);
+            var entryResponseGroup = new CatalogEntryResponseGroup(CatalogEntryResponseGroup.ResponseGroup.CatalogEntryFull);
             // If no DTO comes back, nothing is saved and the call does nothing.
             CatalogAssociationDto catalogAssociationDto = _catalogSystem.GetCatalogAssociationDtoByEntryId(entry.CatalogEntryId);
 
@@ -56,7 +56,7 @@ namespace EPiServer.Integration.Persistence
                 foreach (var entryAssociation in association.EntryAssociations)
                 {
                     // An associated code that is not found is skipped silently.
-                    Entry associatedEntry = _catalogSystem.GetCatalogEntry(entryAssociation.CatalogEntryCode, documentationResponseGroup);
+                    Entry associatedEntry = _catalogSystem.GetCatalogEntry(entryAssociation.CatalogEntryCode, entryResponseGroup);
 
                     if (associatedEntry != null)
                     {

@@ -55,9 +55,9 @@ namespace EPiServer.Integration.Persistence
 			}
 			Dictionary<string, MetaObject> languageDependentMetaObjects = this.UpdateMetaFields(ref catalogEntryDto, catalogEntry, principal);
 			MetaObjectSerialized metaObjectSerialized = new MetaObjectSerialized();
-			foreach (string current in languageDependentMetaObjects.Keys)
+			foreach (string language in languageDependentMetaObjects.Keys)
 			{
-				metaObjectSerialized.AddMetaObject(current, languageDependentMetaObjects[current]);
+				metaObjectSerialized.AddMetaObject(language, languageDependentMetaObjects[language]);
 			}
 			// The meta objects of every language are packed into the entry row, which replaces the
 			// null set while the row was filled.
@@ -125,25 +125,25 @@ namespace EPiServer.Integration.Persistence
 
 		private void UpdateCatalogItemSeo(ref CatalogEntryDto entryDto, Entry catalogEntry)
 		{
-			foreach (SeoInfo current in catalogEntry.SeoInfo)
+			foreach (SeoInfo seoInfo in catalogEntry.SeoInfo)
 			{
 				// SEO rows are keyed by language, URI and application, so a changed URI adds a new
 				// row and leaves the old one in place.
-				CatalogEntryDto.CatalogItemSeoRow catalogItemSeoRow = entryDto.CatalogItemSeo.FindByLanguageCodeUriApplicationId(current.LanguageCode, current.Uri, (catalogEntry.ApplicationId.HasValue ? catalogEntry.ApplicationId.Value : AppContext.Current.ApplicationId));
+				CatalogEntryDto.CatalogItemSeoRow catalogItemSeoRow = entryDto.CatalogItemSeo.FindByLanguageCodeUriApplicationId(seoInfo.LanguageCode, seoInfo.Uri, (catalogEntry.ApplicationId.HasValue ? catalogEntry.ApplicationId.Value : AppContext.Current.ApplicationId));
 				if (catalogItemSeoRow == null)
 				{
 					catalogItemSeoRow = entryDto.CatalogItemSeo.NewCatalogItemSeoRow();
                     catalogItemSeoRow.ApplicationId = (catalogEntry.ApplicationId.HasValue ? catalogEntry.ApplicationId.Value : AppContext.Current.ApplicationId);
-					catalogItemSeoRow.LanguageCode = current.LanguageCode;
-					catalogItemSeoRow.Uri = current.Uri;
+					catalogItemSeoRow.LanguageCode = seoInfo.LanguageCode;
+					catalogItemSeoRow.Uri = seoInfo.Uri;
 					// For a new entry this id is still the temporary one of the unsaved row; the
 					// save replaces it with the stored id.
 					catalogItemSeoRow.CatalogEntryId = entryDto.CatalogEntry[0].CatalogEntryId;
 				}
-				catalogItemSeoRow.UriSegment = current.UriSegment;
-				catalogItemSeoRow.Keywords = current.Keywords;
-				catalogItemSeoRow.Description = current.Description;
-				catalogItemSeoRow.Title = current.Title;
+				catalogItemSeoRow.UriSegment = seoInfo.UriSegment;
+				catalogItemSeoRow.Keywords = seoInfo.Keywords;
+				catalogItemSeoRow.Description = seoInfo.Description;
+				catalogItemSeoRow.Title = seoInfo.Title;
 				if (catalogItemSeoRow.RowState == DataRowState.Detached)
 				{
 					entryDto.CatalogItemSeo.AddCatalogItemSeoRow(catalogItemSeoRow);
@@ -206,8 +206,8 @@ namespace EPiServer.Integration.Persistence
 				username = principal.Identity.Name;
 			}
 			var modelsByLang = new Dictionary<string, MetaObject>();
-			var propDataCont = catalogEntry.MetaFields.FirstOrDefault();
-			if (propDataCont == null)
+			var metaField = catalogEntry.MetaFields.FirstOrDefault();
+			if (metaField == null)
 			{
 				// With no meta fields the result is empty, so no meta objects are saved and the
 				// serialized data holds no objects.
@@ -215,7 +215,7 @@ namespace EPiServer.Integration.Persistence
 			}
 			var metaContext = this._metaDataContext.Clone();
 			metaContext.UseCurrentThreadCulture = false;
-			var languages = propDataCont.Data.GroupBy(p => p.Language).Select(y => y.First().Language);
+			var languages = metaField.Data.GroupBy(p => p.Language).Select(y => y.First().Language);
 			foreach (string lang in languages)
 			{
 				metaContext.Language = lang;
@@ -245,9 +245,7 @@ namespace EPiServer.Integration.Persistence
 						var propData = catalogEntry.MetaFields.FirstOrDefault(x => x.Name.Equals(mf.Name));
 						if (propData != null)
 						{
-							string language1 = lang;
-							// The local copy gives the lambda a fixed value for this pass.
-							var attributes = propData.Data.Where(x => language1.Equals(x.Language));
+							var attributes = propData.Data.Where(x => lang.Equals(x.Language));
 							metaObject[mf.Name] = GetMetaFieldValue(mf, attributes);
 						}
 					}

@@ -18,7 +18,7 @@ namespace EPiServer.Integration.Persistence
     {
         private readonly ICatalogSystem _catalogSystem;
         private readonly CatalogEntryResponseGroup _entryResponseGroup;
-        private readonly CatalogNodeResponseGroup _nodeFullResponseGroup;
+        private readonly CatalogNodeResponseGroup _nodeResponseGroup;
 
         public ItemAssetModelCommitter(ICatalogSystem catalogSystem)
         {
@@ -26,7 +26,7 @@ namespace EPiServer.Integration.Persistence
             // Only item assets are loaded, which keeps the DTO small; the save then touches asset
             // rows and leaves other entry data as it was.
             this._entryResponseGroup = new CatalogEntryResponseGroup(CatalogEntryResponseGroup.ResponseGroup.ItemAssets);
-            this._nodeFullResponseGroup = new CatalogNodeResponseGroup(CatalogNodeResponseGroup.ResponseGroup.ItemAssets);
+            this._nodeResponseGroup = new CatalogNodeResponseGroup(CatalogNodeResponseGroup.ResponseGroup.ItemAssets);
         }
 
         public void SaveCatalogEntryItemAsset(Entry entry, ModelItemAsset asset)
@@ -60,7 +60,7 @@ namespace EPiServer.Integration.Persistence
         /// </summary>
         public void SaveCatalogNodeItemAsset(CatalogNode node, ModelItemAsset asset)
         {
-            CatalogNodeDto nodeDto = _catalogSystem.GetCatalogNodeDto(node.CatalogNodeId, _nodeFullResponseGroup);
+            CatalogNodeDto nodeDto = _catalogSystem.GetCatalogNodeDto(node.CatalogNodeId, _nodeResponseGroup);
             if (nodeDto != null)
             {
                 CatalogNodeDto.CatalogItemAssetRow itemAssetRow = nodeDto.CatalogItemAsset.FirstOrDefault(x => x.AssetKey == asset.AssetKey && x.AssetType == asset.AssetType);

@@ -136,12 +136,12 @@ namespace EPiServer.Integration.Persistence
                     case MetaDataType.StringDictionary:
                         var dict = new MetaStringDictionary();
 
-                        string[] dataParts1 = data.Split('|');
+                        string[] pairs = data.Split('|');
                         // Each part must be "key;value" with exactly one ';'; anything else is
                         // silently dropped.
-                        foreach (string dataPart1 in dataParts1.Where(x => x.Split(';').Length == 2))
+                        foreach (string pair in pairs.Where(x => x.Split(';').Length == 2))
                         {
-                            dict.Add(dataPart1.Split(';')[0], dataPart1.Split(';')[1]);
+                            dict.Add(pair.Split(';')[0], pair.Split(';')[1]);
                         }
                         if (dict.Count > 0)
                             value = dict;
