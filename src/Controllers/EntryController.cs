@@ -54,7 +54,7 @@ namespace EPiServer.Integration.Controllers
             }
 
             // An empty language code is passed when no language is given in the route.
-            return Ok(_entryModelFactory.CreatEntriesModel(string.Empty, startPage, pageSize));
+            return Ok(_entryModelFactory.CreateEntriesModel(string.Empty, startPage, pageSize));
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace EPiServer.Integration.Controllers
                 return BadRequest(ModelState);
             }
 
-            return Ok(_entryModelFactory.CreatEntriesModel(languageCode, startPage, pageSize));
+            return Ok(_entryModelFactory.CreateEntriesModel(languageCode, startPage, pageSize));
         }
 
         [Route("entries/{code}", Name = "GetCatalogEntry")]

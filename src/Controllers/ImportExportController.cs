@@ -116,7 +116,7 @@ namespace EPiServer.Integration.Controllers
         /// </returns>
         /// <exception cref="HttpResponseException">Throws HttpResponseException in case of failure
         ///                                         Data object or Existence object is corrupted
-        ///                                         Failed to obtain_taskManager data.
+        ///                                         Failed to obtain task manager data.
         /// </exception>
         [HttpPost]
         [AcceptVerbs("POST")]
@@ -154,7 +154,7 @@ namespace EPiServer.Integration.Controllers
         /// </returns>
         /// <exception cref="HttpResponseException">Throws HttpResponseException in case of failure
         ///                                         Data object or Existence object is corrupted
-        ///                                         Failed to obtain_taskManager data.
+        ///                                         Failed to obtain task manager data.
         /// </exception>
         [HttpPost]
         [AcceptVerbs("POST")]
@@ -194,7 +194,7 @@ namespace EPiServer.Integration.Controllers
         /// </returns>
         /// <exception cref="HttpResponseException">Throws HttpResponseException in case of failure
         ///                                         Data object or Existence object is corrupted
-        ///                                         Failed to obtain_taskManager data.
+        ///                                         Failed to obtain task manager data.
         /// </exception>
         [HttpPost]
         [AcceptVerbs("POST")]
@@ -232,7 +232,7 @@ namespace EPiServer.Integration.Controllers
         /// </returns>
         /// <exception cref="HttpResponseException">Throws HttpResponseException in case of failure
         ///                                         Data object or Existence object is corrupted
-        ///                                         Failed to obtain_taskManager data.
+        ///                                         Failed to obtain task manager data.
         /// </exception>
         [HttpPost]
         [AcceptVerbs("POST")]
@@ -267,7 +267,7 @@ namespace EPiServer.Integration.Controllers
         /// <exception cref="HttpResponseException">
         /// Throws HttpResponseException in case of failure
         /// Data object or Existence object is corrupted
-        /// Failed to obtain_taskManager data.
+        /// Failed to obtain task manager data.
         /// </exception>
         [HttpGet]
         [AcceptVerbs("GET")]
@@ -281,7 +281,7 @@ namespace EPiServer.Integration.Controllers
             // value becomes the download file name with ".zip" added.
             var exportName = string.Format("CatalogExport_{0}_{1}", name, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
             var tempRoot = System.IO.Path.GetFullPath(System.IO.Path.GetTempPath());
-            // The root must end with a separator so the prefix test on line 279 matches whole
+            // The root must end with a separator so the prefix test below matches whole
             // folder names. Without it, a path under "C:\Temp2" would pass a StartsWith test
             // against "C:\Temp".
             if (!tempRoot.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
@@ -362,7 +362,7 @@ namespace EPiServer.Integration.Controllers
         /// </returns>
         /// <exception cref="HttpResponseException">Throws HttpResponseException in case of failure
         ///                                         Data object or Existence object is corrupted
-        ///                                         Failed to obtain_taskManager data.
+        ///                                         Failed to obtain task manager data.
         /// </exception>
         [HttpGet]
         [AcceptVerbs("GET")]
@@ -383,8 +383,8 @@ namespace EPiServer.Integration.Controllers
                 // The site name and timestamp only form the download name. The file on disk keeps
                 // the name the processor gave it.
                 var exportName = string.Format("SiteExport_{0}_{1}", EPiServer.Web.SiteDefinition.Current.Name, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-                // A null or empty file name from the processor counts as failure and leads to line
-                // 364.
+                // A null or empty file name from the processor counts as failure and leads to the
+                // error below.
                 var exportFilename = _siteExportProcessor.ExportSite(TypesToExport);
                 if (!string.IsNullOrEmpty(exportFilename))
                 {

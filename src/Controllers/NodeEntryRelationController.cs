@@ -36,7 +36,7 @@ namespace EPiServer.Integration.Controllers
         private readonly CatalogRelationResponseGroup _nodeEntryResponseGroup;
         private readonly NodeEntryRelationModelFactory _nodeEntryRelationModelFactory;
         private readonly NodeEntryRelationModelCommitter _nodeEntryRelationModelCommitter;
-        private readonly CatalogEntryResponseGroup _infoResponseGroup;
+        private readonly CatalogEntryResponseGroup _variationsResponseGroup;
 
         public NodeEntryRelationController(ICatalogSystem catalogSystem)
         {
@@ -47,7 +47,7 @@ namespace EPiServer.Integration.Controllers
                 CatalogRelationResponseGroup.ResponseGroup.NodeEntry);
             // Entries are loaded with the Variations response group; only their ids are read here,
             // and the factory also receives the entry.
-            _infoResponseGroup = new CatalogEntryResponseGroup(CatalogEntryResponseGroup.ResponseGroup.Variations);
+            _variationsResponseGroup = new CatalogEntryResponseGroup(CatalogEntryResponseGroup.ResponseGroup.Variations);
             _nodeEntryRelationModelFactory = new NodeEntryRelationModelFactory(catalogSystem);
             _nodeEntryRelationModelCommitter = new NodeEntryRelationModelCommitter(catalogSystem);
         }
@@ -67,7 +67,7 @@ namespace EPiServer.Integration.Controllers
                 return BadRequest(ModelState);
             }
 
-            var entry = _catalogSystem.GetCatalogEntry(code, _infoResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
 
             if (entry == null)
             {
@@ -103,7 +103,7 @@ namespace EPiServer.Integration.Controllers
                 return BadRequest(ModelState);
             }
 
-            var entry = _catalogSystem.GetCatalogEntry(code, _infoResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
 
             if (entry == null)
             {
@@ -153,7 +153,7 @@ namespace EPiServer.Integration.Controllers
                 return BadRequest(ModelState);
             }
 
-            var entry = _catalogSystem.GetCatalogEntry(code, _infoResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
 
             if (entry == null)
             {
@@ -191,7 +191,7 @@ namespace EPiServer.Integration.Controllers
                 return BadRequest(ModelState);
             }
 
-            var entry = _catalogSystem.GetCatalogEntry(code, _infoResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
 
             if (entry == null)
             {
@@ -247,7 +247,7 @@ namespace EPiServer.Integration.Controllers
                 return BadRequest(ModelState);
             }
 
-            var entry = _catalogSystem.GetCatalogEntry(code, _infoResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
 
             if (entry == null)
             {

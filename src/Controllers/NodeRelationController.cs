@@ -285,20 +285,20 @@ namespace EPiServer.Integration.Controllers
                 return NotFound();
             }
 
-            var catalogEntryRelation = relationDto.CatalogNodeRelation.FirstOrDefault(x => x.ChildNodeId == child.CatalogNodeId && x.ParentNodeId == node.CatalogNodeId && x.CatalogId == node.CatalogId);
-            if (catalogEntryRelation == null)
+            var catalogNodeRelation = relationDto.CatalogNodeRelation.FirstOrDefault(x => x.ChildNodeId == child.CatalogNodeId && x.ParentNodeId == node.CatalogNodeId && x.CatalogId == node.CatalogId);
+            if (catalogNodeRelation == null)
             {
                 return NotFound();
             }
 
             // The response model is built before the row is deleted, while its data can still be
             // read.
-            var relation = _nodeRelationModelFactory.GetNodeRelation(node, child, catalogEntryRelation);
+            var relation = _nodeRelationModelFactory.GetNodeRelation(node, child, catalogNodeRelation);
             try
             {
                 // Delete only marks the row in the DTO; nothing changes in storage until the DTO
                 // is saved on the next line.
-                catalogEntryRelation.Delete();
+                catalogNodeRelation.Delete();
                 _catalogSystem.SaveCatalogRelationDto(relationDto);
             }
             catch (Exception e)

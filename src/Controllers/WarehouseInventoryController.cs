@@ -45,7 +45,7 @@ namespace EPiServer.Integration.Controllers
             _catalogSystem = catalogSystem;
             _warehouseRepository = warehouseRepository;
             _warehouseInventoryService = warehouseInventoryService;
-            _fullResponseGroup = new CatalogEntryResponseGroup(CatalogEntryResponseGroup.ResponseGroup.Variations);
+            _variationsResponseGroup = new CatalogEntryResponseGroup(CatalogEntryResponseGroup.ResponseGroup.Variations);
             _warehouseInventoryModelFactory = new WarehouseInventoryModelFactory();
             _warehouseInventoryModelCommitter = new WarehouseInventoryModelCommitter(warehouseRepository, warehouseInventoryService);
         }
@@ -63,7 +63,7 @@ namespace EPiServer.Integration.Controllers
             _logger.LogGet("GetCatalogEntryWarehouseInventories", this.Request, code);
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
-            var entry = _catalogSystem.GetCatalogEntry(code, _fullResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
             if (entry == null)
                 return NotFound();
             return Ok(_warehouseInventoryModelFactory.GetWarehouseInventories(entry));
@@ -81,7 +81,7 @@ namespace EPiServer.Integration.Controllers
             _logger.LogGet("GetCatalogEntryWarehouseInventory", this.Request, code, warehouseCode);
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
-            var entry = _catalogSystem.GetCatalogEntry(code, _fullResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
             if (entry == null)
                 return NotFound();
             // Warehouse lookup loads the full warehouse list and matches codes with case-sensitive
@@ -106,7 +106,7 @@ namespace EPiServer.Integration.Controllers
             _logger.LogPost("PostCatalogEntryWarehouseInventory", this.Request, code);
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
-            var entry = _catalogSystem.GetCatalogEntry(code, _fullResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
             if (entry == null)
                 return NotFound();
             try {
@@ -139,7 +139,7 @@ namespace EPiServer.Integration.Controllers
             _logger.LogPut("PutCatalogEntryWarehouseInventory", this.Request, code, warehouseCode);
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
-            var entry = _catalogSystem.GetCatalogEntry(code, _fullResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
             if (entry == null)
                 return NotFound();
             // The save below writes the inventory of the entry and warehouse the route names.
@@ -171,7 +171,7 @@ namespace EPiServer.Integration.Controllers
             _logger.LogDelete("DeleteCatalogEntryWarehouseInventory", this.Request, code, warehouseCode);
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
-            var entry = _catalogSystem.GetCatalogEntry(code, _fullResponseGroup);
+            var entry = _catalogSystem.GetCatalogEntry(code, _variationsResponseGroup);
             if (entry == null)
                 return NotFound();
             var warehouse = _warehouseRepository.List().FirstOrDefault(x => x.Code == warehouseCode);
@@ -201,7 +201,7 @@ namespace EPiServer.Integration.Controllers
         private readonly ICatalogSystem _catalogSystem;
         private readonly IWarehouseRepository _warehouseRepository;
         private readonly IWarehouseInventoryService _warehouseInventoryService;
-        private readonly CatalogEntryResponseGroup _fullResponseGroup;
+        private readonly CatalogEntryResponseGroup _variationsResponseGroup;
         private readonly WarehouseInventoryModelFactory _warehouseInventoryModelFactory;
         private readonly WarehouseInventoryModelCommitter _warehouseInventoryModelCommitter;
     }
